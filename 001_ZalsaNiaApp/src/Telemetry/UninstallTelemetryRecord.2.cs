@@ -1,0 +1,3 @@
+using ZalsaNia.Core;
+
+namespace ZalsaNia.App.Telemetry;

@@ -1,0 +1,11 @@
+using System.Windows.Media;
+
+namespace ZalsaNia.App.ViewModels;
+
+/// <summary>
+/// Returns null when no image can be built from the source.
+/// </summary>
+public interface IAppIconLoader
+{
+    ImageSource? Load(string source);
+}

@@ -1,0 +1,18 @@
+using System.Collections.Immutable;
+
+namespace ZalsaNia.Core.Removal;
+
+/// <summary>
+/// Options for <see cref="OrphanedLeftoverScanner"/> and <see cref="OrphanedShortcutScanner"/>.
+/// Keeping scan roots behind an options object lets the caller accept the defaults or
+/// override them (for example in tests, or in the UI "choose additional roots" dialog)
+/// without changing the scanner's signature.
+/// </summary>
+public sealed record DeepCleanOptions(ImmutableArray<string> OrphanFolderRoots)
+{
+    /// <summary>
+    /// Shortcut folder roots for <see cref="OrphanedShortcutScanner"/>; empty means
+    /// <see cref="OrphanedShortcutScanner"/> defaults (Start Menu + current user's Desktop).
+    /// </summary>
+    public ImmutableArray<string> ShortcutRoots { get; init; } = ImmutableArray<string>.Empty;
+}

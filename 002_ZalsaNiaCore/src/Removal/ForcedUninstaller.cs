@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Immutable;
+using ZalsaNia.Core.Abstractions;
+using ZalsaNia.Core.Applications;
+
+namespace ZalsaNia.Core.Removal;
+
+/// <summary>
+/// Builds the plan ZalsaNia will carry out when Windows refuses to remove an
+/// application: the application's own Add/Remove Programs registry entry, plus a
+/// leftover scan and the services it owns, all passed through the shared-component
+/// guard.
+///
+/// It never executes an uninstaller.
+/// </summary>
+public sealed class ForcedUninstaller
+{
+    private const string UninstallPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+    private const string UninstallPathWow = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
+
+    private static readonly (RegistryHive, string)[] UninstallRoots =
+    {
+        (RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"),
+        (RegistryHive.LocalMachine, @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall"),
+        (RegistryHive.CurrentUser, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"),
+    };
+
+    private readonly IRegistryReader registry;
+    private readonly LeftoverScanner leftoverScanner;
+    private readonly SharedComponentGuard guard;
+    private readonly OwnedServiceScanner serviceScanner;
+
+    public ForcedUninstaller(IRegistryReader registry, LeftoverScanner leftoverScanner, SharedComponentGuard guard, OwnedServiceScanner serviceScanner)
+    {
+        this.registry = registry;
+        this.leftoverScanner = leftoverScanner;
+        this.guard = guard;
+        this.serviceScanner = serviceScanner;
+    }
+
+    public RemovalPlan BuildPlan(InstalledApplication application)
+    {
+        ArgumentNullException.ThrowIfNull(application);
+
+        ImmutableArray<RemovalAction>.Builder actions = ImmutableArray.CreateBuilder<RemovalAction>();
+
+        foreach ((RegistryHive hive, string root) in UninstallRoots)
+        {
+            // The application Id is used as the subkey name under each root, so every view that
+            // holds the entry is included.
+            foreach (RegistryEntry entry in registry.Enumerate(hive, $"{root}\\{application.Id}"))
+            {
+                actions.Add(new RegistryRemoval(entry, Confidence.High,
+                    "The application's own Add/Remove Programs entry."));
+            }
+        }
+
+        // Leftover and service actions are appended after the registry entries, and the guard is
+        // applied once over the combined list.
+        actions.AddRange(leftoverScanner.Scan(application).Actions);
+        actions.AddRange(serviceScanner.Scan(application));
+
+        // The plan is named after the application Id, while the deep clean uses a fixed plan name.
+        return guard.Apply(new RemovalPlan(application.Id, actions.ToImmutable()));
+    }
+}

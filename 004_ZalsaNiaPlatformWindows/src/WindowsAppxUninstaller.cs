@@ -1,0 +1,39 @@
+using ZalsaNia.Core.Appx;
+
+namespace ZalsaNia.Platform.Windows;
+
+/// <summary>Removes a package for the current user via <c>PackageManager.RemovePackageAsync</c>. A
+/// cancelled removal throws <see cref="OperationCanceledException"/>; any other failure folds in as
+/// <see cref="AppxRemovalOutcome.Failed"/>.</summary>
+public sealed class WindowsAppxUninstaller : IAppxUninstaller
+{
+    public async Task<AppxRemovalResult> RemoveAsync(string fullName, CancellationToken ct = default)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(fullName);
+
+        try
+        {
+            // Cancelling the token cancels the WinRT operation through AsTask. That surfaces as
+            // OperationCanceledException, which is rethrown below.
+            var deployment = await new global::Windows.Management.Deployment.PackageManager()
+                                   .RemovePackageAsync(fullName)
+                                   .AsTask(ct)
+                                   .ConfigureAwait(false);
+
+            // Success is judged only by an empty ErrorText on the deployment result.
+            return string.IsNullOrEmpty(deployment.ErrorText)
+                       ? new AppxRemovalResult(AppxRemovalOutcome.Removed, null)
+                       : new AppxRemovalResult(AppxRemovalOutcome.Failed, deployment.ErrorText);
+        }
+        catch (OperationCanceledException)
+        {
+            // Re-throw, don't fold into a Failed result: a silent Failed looks like a successful
+            // attempt that didn't work, when really the work was abandoned.
+            throw;
+        }
+        catch (Exception ex)
+        {
+            return new AppxRemovalResult(AppxRemovalOutcome.Failed, ex.Message);
+        }
+    }
+}
