@@ -5,8 +5,8 @@ namespace ZalsaNia.Core;
 public sealed record RemovalPlan(string ApplicationId, ImmutableArray<RemovalAction> Actions)
 {
     /// <summary>
-    /// The three views split Actions by confidence; one outside High, Medium, Low or Shared appears
-    /// in none.
+    /// The three views split Actions by confidence: Exact and High run automatically, Low needs review
+    /// and Shared is protected.
     /// </summary>
     public IEnumerable<RemovalAction> AutoRemovable => Actions.Where(a => a.IsAutoRemovable);
     public IEnumerable<RemovalAction> NeedsReview => Actions.Where(a => a.Confidence == Confidence.Low);

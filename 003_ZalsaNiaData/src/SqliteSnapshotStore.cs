@@ -9,8 +9,8 @@ namespace ZalsaNia.Data;
 /// <summary>
 /// SQLite-backed <see cref="ISnapshotStore"/>. Stores snapshot metadata in the
 /// <c>Snapshots</c> table with child rows in <c>RegistryEntries</c> and
-/// <c>FileSystemEntries</c>. Accepts a connection string so callers can supply
-/// an in-memory database for unit tests. Not thread-shared: each method opens a
+/// <c>FileSystemEntries</c>. Accepts a connection string so tests can supply
+/// a temporary database file. Not thread-shared: each method opens a
 /// fresh connection.
 /// </summary>
 public sealed class SqliteSnapshotStore : ISnapshotStore
@@ -50,8 +50,8 @@ public sealed class SqliteSnapshotStore : ISnapshotStore
 	private int _schemaReady; // 0 = not checked, 1 = ensured
 
 	/// <param name="connectionString">
-	/// SQLite connection string. Use <c>"Data Source=:memory:"</c> for tests;
-	/// a file path or file URI for production.
+	/// SQLite connection string naming a database file. Each call opens its own connection, so a plain
+	/// <c>:memory:</c> database would be empty again on the next call; tests use a temporary file.
 	/// </param>
 	public SqliteSnapshotStore(string connectionString)
 	{

@@ -74,7 +74,7 @@ public sealed class ServiceAutostartScanner
                 : service;
             // Enabled is true only for Automatic; a Disabled service is still listed so it can be
             // switched back on.
-            items.Add(new StartupItem(service, name, StartupItemKind.Service, Enabled: start is StartAutomatic, values.ImagePath ?? string.Empty));
+            items.Add(new StartupItem(service, name, StartupItemKind.Service, IsEnabled: start is StartAutomatic, values.ImagePath ?? string.Empty));
         }
 
         return items;

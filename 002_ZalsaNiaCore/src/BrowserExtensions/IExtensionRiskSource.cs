@@ -9,5 +9,5 @@ public interface IExtensionRiskSource
     string Version { get; }
 
     /// <summary>The vendored verdict for one extension id.</summary>
-    ExtensionRisk Lookup(string extensionId);
+    ExtensionRisk? Lookup(string extensionId);
 }

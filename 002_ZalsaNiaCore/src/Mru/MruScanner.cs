@@ -44,9 +44,9 @@ public sealed class MruScanner
                     continue;
                 }
 
-                // ExactKeyOnly matches the location's own key only, never descendants -
+                // DirectValues matches the location's own key only, never descendants -
                 // compared case-insensitively.
-                if (location.Scope == MruScope.ExactKeyOnly
+                if (location.Scope == MruScope.DirectValues
                     && !string.Equals(entry.KeyPath, location.KeyPath, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using ZalsaNia.Core.Abstractions;
-using ZalsaNia.Core.Models;
 
 namespace ZalsaNia.Core.Mru;
 

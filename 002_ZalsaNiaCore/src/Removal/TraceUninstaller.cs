@@ -1,5 +1,4 @@
 using ZalsaNia.Core.Abstractions;
-using ZalsaNia.Core.Permissions;
 using ZalsaNia.Core.Snapshots;
 
 namespace ZalsaNia.Core.Removal;

@@ -1,6 +1,5 @@
 using ZalsaNia.Core.Abstractions;
 using ZalsaNia.Core.Applications;
-using ZalsaNia.Core.Permissions;
 
 namespace ZalsaNia.Core.Removal;
 
@@ -100,10 +99,10 @@ public sealed class UninstallCoordinator
             .CreateAsync($"ZalsaNia: before uninstalling {application.DisplayName}", ct)
             .ConfigureAwait(false);
 
-        // The confirmRemoved callback reuses the same inventory check, letting the native wrapper
+        // The removalConfirmed callback reuses the same inventory check, letting the native wrapper
         // ask whether the program is gone while it waits.
         var native = await _nativeUninstaller
-            .RunAsync(application, waitForExit: true, confirmRemoved: () => !IsStillInstalled(application), ct)
+            .RunAsync(application, preferQuiet: true, removalConfirmed: () => !IsStillInstalled(application), ct)
             .ConfigureAwait(false);
 
         var verification = UninstallVerification.None;
@@ -181,7 +180,7 @@ public sealed class UninstallCoordinator
             if (attempt >= _policy.MaxRetries)
             {
                 return (UninstallFlowStatus.StillPresent,
-                    new UninstallVerification(attempt + 1, waited, WasStillRemovingAfterExit: false));
+                    new UninstallVerification(attempt + 1, waited, ConfirmedAfterRetry: false));
             }
 
             // A cancelled delay throws out of the flow here, rather than returning a Cancelled

@@ -93,7 +93,7 @@ public sealed class UninstallOrchestrator
                 Succeeded: true,
                 Removed: [.. quarantined.Select(q => q.Action)],
                 Skipped: skipped,
-                Failure: null,
+                FailureReason: null,
                 ranAt)
             {
                 // PendingReboot, in quarantine order: only items whose token reports that
@@ -124,7 +124,7 @@ public sealed class UninstallOrchestrator
                 Succeeded: false,
                 Removed: notRestored,
                 Skipped: skipped,
-                Failure: failure,
+                FailureReason: failure,
                 ranAt);
         }
     }
