@@ -31,7 +31,7 @@ public sealed class HunterResolver
             return null;
         }
 
-        var normalized = executablePath.Trim();
+        var normalized = executablePath.Trim().Replace('/', '\\');
         // Longest matching location wins, so a nested install beats its parent folder. On equal
         // lengths the first app enumerated is kept.
         InstalledApplication? best = null;
@@ -46,9 +46,8 @@ public sealed class HunterResolver
             }
 
             // The trailing separator stops "C:\\App" from matching "C:\\App2\\x.exe". Forward
-            // slashes are only trimmed, not converted, so a location written with '/' never
-            // matches a backslash path.
-            var normalizedLocation = location.TrimEnd('\\', '/') + "\\";
+            // slashes become backslashes on both sides, so "C:/App" matches too.
+            var normalizedLocation = location.Replace('/', '\\').TrimEnd('\\') + "\\";
             if (!normalized.StartsWith(normalizedLocation, StringComparison.OrdinalIgnoreCase))
             {
                 continue;

@@ -43,12 +43,12 @@ public sealed class AppxUninstallCoordinator
         // package is never touched.
         var removal = await _uninstaller.RemoveAsync(package.FullName, ct).ConfigureAwait(false);
         // A Completed report is checked against a fresh inventory listing, and a package that
-        // still shows up counts as failed. NotFound counts as removed because the package is
+        // still shows up is StillPresent. NotFound counts as removed because the package is
         // already gone.
         var status = removal.Outcome switch
         {
             AppxRemovalOutcome.Completed => IsStillInstalled(package.FullName)
-                ? AppxUninstallStatus.RemoveFailed
+                ? AppxUninstallStatus.StillPresent
                 : AppxUninstallStatus.Removed,
             AppxRemovalOutcome.NotFound => AppxUninstallStatus.Removed,
             _ => AppxUninstallStatus.RemoveFailed,

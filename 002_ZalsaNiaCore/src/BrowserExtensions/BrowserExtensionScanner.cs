@@ -121,16 +121,15 @@ public sealed class BrowserExtensionScanner
       // The segment check uses backslashes, so a description written with forward slashes never
       // matches.
       if (!quarantineDescription.Contains(ExtensionsSegment, StringComparison.OrdinalIgnoreCase)) return false;
-      // A prefix match is done on the raw string with no trailing separator, so a root "C:\A" also
-      // matches paths under "C:\AB".
+      // The root is matched up to a separator, so a root "C:\A" does not claim paths under "C:\AB".
       var fromChromium = _options.ChromiumRoots.Any(r => !string.IsNullOrWhiteSpace(r.UserDataPath) &&
-         quarantineDescription.StartsWith(r.UserDataPath, StringComparison.OrdinalIgnoreCase));
+         quarantineDescription.StartsWith(r.UserDataPath.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase));
       var fromFirefox = _options.FirefoxRoots.Any(r => !string.IsNullOrWhiteSpace(r.ProfilesPath) &&
-         quarantineDescription.StartsWith(r.ProfilesPath, StringComparison.OrdinalIgnoreCase));
+         quarantineDescription.StartsWith(r.ProfilesPath.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase));
       return fromChromium || fromFirefox;
    }
 
-   /// <summary>The last version folder by name order wins, because Chromium can keep several installed
+   /// <summary>The highest version folder wins, because Chromium can keep several installed
    /// versions side by side under one ID. The manifest also carries the extension's host access: its
    /// <c>host_permissions</c>, any URL-shaped entry of <c>permissions</c>, and
    /// <c>optional_host_permissions</c>.</summary>
@@ -141,9 +140,10 @@ public sealed class BrowserExtensionScanner
       var empty = (Name: id, Version: string.Empty, HostPermissions: ImmutableArray<string>.Empty);
       var versions = _fileSystem.EnumerateChildren(idDir).Where(e => e.IsDirectory).ToList();
       if (versions.Count == 0) return empty;
-      // Version folders are ordered as plain strings, not as numbers, so "10.0" sorts before "9.0"
-      // and the last entry is the lexically greatest name, not always the newest version.
-      var latest = versions.OrderBy(e => Path.GetFileName(e.FullPath), StringComparer.OrdinalIgnoreCase).Last();
+      // Version folders ("1.2.3_0") are ordered by the version before the '_', so "10.0_0" comes after
+      // "9.0_0"; a name that is no version sorts first.
+      var latest = versions.OrderBy(e => Version.TryParse(Path.GetFileName(e.FullPath).Split('_')[0], out var v) ? v : null)
+         .ThenBy(e => Path.GetFileName(e.FullPath), StringComparer.OrdinalIgnoreCase).Last();
       var manifest = _fileSystem.TryReadText(Path.Combine(latest.FullPath, ManifestFile));
       if (manifest is null) return empty;
       try

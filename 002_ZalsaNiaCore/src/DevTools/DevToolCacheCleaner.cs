@@ -33,8 +33,8 @@ public sealed class DevToolCacheCleaner
             .ConfigureAwait(false);
 
         // A path missing from the bin's returned list is treated as not cleaned, so a partial
-        // failure reports only what moved. Paths match case-sensitively here.
-        var cleaned = approved.Where(c => recycled.Contains(c.Path)).ToList();
+        // failure reports only what moved. Paths match case-insensitively, as Windows paths do.
+        var cleaned = approved.Where(c => recycled.Contains(c.Path, StringComparer.OrdinalIgnoreCase)).ToList();
         return new DevToolCleanResult(cleaned.Count, cleaned.Sum(c => c.SizeBytes));
     }
 }

@@ -26,8 +26,9 @@ public sealed class HistoryCleaner
         var recycled = await _recycleBin.SendToRecycleBinAsync(paths, ct).ConfigureAwait(false);
 
         // Only items whose path the recycle bin reports back count toward the result, so a partial
-        // failure lowers both the count and the reclaimed bytes.
-        var done = approved.Where(i => recycled.Contains(i.Path)).ToList();
+        // failure lowers both the count and the reclaimed bytes. Paths match case-insensitively, as
+        // Windows paths do.
+        var done = approved.Where(i => recycled.Contains(i.Path, StringComparer.OrdinalIgnoreCase)).ToList();
         return new HistoryCleanResult(done.Count, done.Sum(i => i.SizeBytes));
     }
 }

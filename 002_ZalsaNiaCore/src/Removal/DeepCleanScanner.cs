@@ -150,7 +150,10 @@ public sealed class DeepCleanScanner
         {
             foreach (RegistryEntry entry in registry.Enumerate(hive, key))
             {
-                if (entry.ValueName is null || string.IsNullOrWhiteSpace(entry.Data))
+                // Enumerate also yields values of subkeys below the Run key; only named values
+                // directly in it are autostart entries, as AutorunScanner reads them.
+                if (string.IsNullOrEmpty(entry.ValueName) || string.IsNullOrWhiteSpace(entry.Data) ||
+                    !string.Equals(entry.KeyPath, key, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }

@@ -107,7 +107,8 @@ public sealed class UninstallOrchestrator
             // has no token and is not restored here.
             var notRestored = await RollbackAsync(quarantined).ConfigureAwait(false);
 
-            var failure = Describe(ex);
+            // The cancel text promises a full restore, so it is cut short when some restores failed.
+            var failure = ex is OperationCanceledException && notRestored.Length > 0 ? "Run cancelled." : Describe(ex);
             if (notRestored.Length > 0)
             {
                 // An uncertain restore is SURFACED, never swallowed - each entry still sits in
@@ -165,8 +166,7 @@ public sealed class UninstallOrchestrator
     }
 
     /// <summary>
-    /// The cancel text claims a full restore even when some restores failed. RunAsync appends the
-    /// not-restored warning in that case.
+    /// The cancel text claims a full restore; RunAsync uses it only when every restore succeeded.
     /// </summary>
     private static string Describe(Exception ex) =>
         ex is OperationCanceledException
