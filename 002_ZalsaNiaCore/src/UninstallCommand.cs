@@ -26,7 +26,9 @@ public sealed record UninstallCommand(string Executable, string? Arguments)
         var text = commandLine.Trim();
         // The NT prefix "\??\" in front of a drive path is not part of the file's name.
         if (text.StartsWith(@"\??\", StringComparison.Ordinal))
-            text = text[4..];
+            text = text[4..].TrimStart();
+        if (text.Length == 0)
+            return null;
 
         if (text[0] == '"')
         {
