@@ -132,7 +132,7 @@ internal sealed class MessageBoxUninstallDialogs : IUninstallDialogs
         // The ring is shown only when the uninstaller succeeded and the leftover cleanup either
         // did not run (null report) or also succeeded; every other case falls through to the
         // detailed text.
-        if (result.Status == UninstallFlowStatus.Succeeded && (quarantineReport is null || quarantineReport.Succeeded))
+        if (result.Status == UninstallFlowStatus.Removed && (quarantineReport is null || quarantineReport.Succeeded))
         {
             // A null report counts as zero leftovers, which shows the plain "uninstalled" message.
             int done = quarantineReport is null ? 0 : quarantineReport.Removed.Length;
@@ -155,7 +155,7 @@ internal sealed class MessageBoxUninstallDialogs : IUninstallDialogs
         return note is null ? body : body + " " + note;
     }
 
-    private IReadOnlyList<ZalsaNia.Core.LockingProcess> LockersFor(string failureReason)
+    private IReadOnlyList<ZalsaNia.Core.LockingProcess> LockersFor(string? failureReason)
     {
         // If no locked path can be extracted from the failure reason, an empty list is returned
         // and no process lookup is made.
@@ -233,9 +233,9 @@ internal sealed class MessageBoxUninstallDialogs : IUninstallDialogs
     private static string Describe(UninstallFlowStatus status) => status switch
     {
         UninstallFlowStatus.RebootRequired => "needs a restart to finish",
-        UninstallFlowStatus.StillInstalled => "still listed (only partially removed)",
+        UninstallFlowStatus.StillPresent => "still listed (only partially removed)",
         UninstallFlowStatus.NoUninstaller => "no registered uninstaller",
-        UninstallFlowStatus.StartFailed => "the uninstaller could not be started",
+        UninstallFlowStatus.UninstallerFailed => "the uninstaller could not be started",
         UninstallFlowStatus.TimedOut => "the uninstaller did not finish in time",
         UninstallFlowStatus.Cancelled => "cancelled",
         _ => status.ToString(),
@@ -247,13 +247,13 @@ internal sealed class MessageBoxUninstallDialogs : IUninstallDialogs
         // rather than an enum name.
         var sb = new StringBuilder(result.Status switch
         {
-            UninstallFlowStatus.Succeeded => "Uninstalled successfully — the application is no longer listed.",
+            UninstallFlowStatus.Removed => "Uninstalled successfully — the application is no longer listed.",
             UninstallFlowStatus.RebootRequired =>
                 "The uninstaller ran and needs a system restart to finish removing this application. " +
                 "Restart Windows to complete it.",
-            UninstallFlowStatus.StillInstalled => "The uninstaller ran, but the application is still listed; it may be only partially removed.",
+            UninstallFlowStatus.StillPresent => "The uninstaller ran, but the application is still listed; it may be only partially removed.",
             UninstallFlowStatus.NoUninstaller => "This application has no registered uninstaller, so nothing was run.",
-            UninstallFlowStatus.StartFailed => "The uninstaller could not be started.",
+            UninstallFlowStatus.UninstallerFailed => "The uninstaller could not be started.",
             UninstallFlowStatus.TimedOut => "The uninstaller did not finish in time and was left running.",
             UninstallFlowStatus.Cancelled => "The uninstall was cancelled.",
             _ => "Unknown result.",

@@ -22,8 +22,8 @@ internal sealed class MessageBoxWindowsAppsDialogs : IWindowsAppsDialogs
         string body = result.Status switch
         {
             AppxUninstallStatus.Removed => "Removed successfully — the app is no longer installed.",
-            AppxUninstallStatus.StillInstalled => "Windows reported success, but the app is still listed; it may not have fully removed.",
-            AppxUninstallStatus.Failed => "Windows could not remove this app.",
+            AppxUninstallStatus.StillPresent => "Windows reported success, but the app is still listed; it may not have fully removed.",
+            AppxUninstallStatus.RemoveFailed => "Windows could not remove this app.",
             _ => "Unknown result.",
         };
         // Same restore-point check as the uninstall result: anything other than Created is

@@ -5,6 +5,7 @@ namespace ZalsaNia.App.Config;
 /// </summary>
 public interface IConfigStore
 {
-    AppConfig Read();
+    /// <summary>Null when nothing usable is stored.</summary>
+    AppConfig? Read();
     void Write(AppConfig config);
 }

@@ -1,4 +1,5 @@
 using Serilog;
+using ZalsaNia.App.ViewModels;
 using ZalsaNia.Core.Detection;
 
 namespace ZalsaNia.App.Detection;

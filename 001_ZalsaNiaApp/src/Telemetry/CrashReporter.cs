@@ -20,7 +20,7 @@ public sealed class CrashReporter(ITelemetryGate ctx, CrashSpool spool, RecentLo
     // The UTF-8 byte cap on the exception+log body (~32 KiB).
     private const int MaxLogBytes = 32768;
 
-    public void Report(System.Exception ex, string source)
+    public void Report(System.Exception? ex, string source)
     {
         try
         {

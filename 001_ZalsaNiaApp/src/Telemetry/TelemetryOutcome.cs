@@ -14,7 +14,7 @@ public static class TelemetryOutcome
         UninstallFlowStatus.StillPresent => "stillPresent",
         UninstallFlowStatus.RebootRequired => "rebootRequired",
         UninstallFlowStatus.NoUninstaller => "noUninstaller",
-        UninstallFlowStatus.Failed => "failed",
+        UninstallFlowStatus.UninstallerFailed => "failed",
         UninstallFlowStatus.TimedOut => "timedOut",
         UninstallFlowStatus.Cancelled => "cancelled",
         _ => "failed",

@@ -165,12 +165,11 @@ public sealed partial class DetectionFlyoutViewModel : ObservableObject
         // arrive in.
         foreach (var confidence in new[]
         {
-            Confidence.Verified, Confidence.Strong, Confidence.Possible, Confidence.Risky,
+            Confidence.Exact, Confidence.High, Confidence.Low, Confidence.Shared,
         })
         {
             var n = _detection.Leftovers.Actions.Count(a => a.Confidence == confidence);
-            // The confidence name doubles as the chip's style key, e.g. "Strong" with text "Strong
-            // · 3".
+            // The confidence name doubles as the chip's style key, e.g. "High" with text "High · 3".
             if (n > 0) chips.Add(new FlyoutChip(confidence.ToString(), $"{confidence} · {n}"));
         }
         return chips;

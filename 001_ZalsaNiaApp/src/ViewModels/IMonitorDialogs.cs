@@ -6,10 +6,10 @@ namespace ZalsaNia.App.ViewModels;
 public interface IMonitorDialogs
 {
     /// <summary>
-    /// Runs in two phases: changes are captured against the baseline, and a null from either phase
-    /// ends the run.
+    /// Runs in two phases: changes are captured against the baseline. The result is null when the
+    /// user cancels the run.
     /// </summary>
     Task<MonitorTraceResult?> RunAsync(
-        Func<CancellationToken, Task<SystemSnapshot?>> captureBaseline,
-        Func<SystemSnapshot, CancellationToken, Task<MonitorTraceResult?>> captureChanges);
+        Func<CancellationToken, Task<SystemSnapshot>> captureBaseline,
+        Func<SystemSnapshot, CancellationToken, Task<MonitorTraceResult>> captureChanges);
 }

@@ -16,9 +16,10 @@ public interface IUninstallDialogs
     void ShowForceResult(InstalledApplication application, UninstallReport? quarantineReport);
 
     /// <summary>
-    /// Returns only the leftover actions the user approved, which may be none.
+    /// Returns only the leftover actions the user approved, which may be none; null when the review
+    /// is cancelled.
     /// </summary>
-    Task<IReadOnlyList<RemovalAction>> ReviewLeftoversAsync(RemovalPlan leftovers);
+    Task<IReadOnlyList<RemovalAction>?> ReviewLeftoversAsync(RemovalPlan leftovers);
 
     /// <summary>
     /// A second confirmation listing the approved actions before they run.

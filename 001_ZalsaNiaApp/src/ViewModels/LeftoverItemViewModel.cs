@@ -32,8 +32,8 @@ public sealed partial class LeftoverItemViewModel : ObservableObject
         var first = actions[0];
         Confidence = first.Confidence.ToString();
         Reason = first.Reason;
-        // Uncertain items cannot be selected.
-        CanSelect = first.Confidence != ZalsaNia.Core.Confidence.Uncertain;
+        // Shared components are protected, so they cannot be selected.
+        CanSelect = first.Confidence != ZalsaNia.Core.Confidence.Shared;
         IsAutoRemovable = first.IsAutoRemovable;
         // Auto-removable items start selected; others need an explicit choice.
         IsSelected = first.IsAutoRemovable;

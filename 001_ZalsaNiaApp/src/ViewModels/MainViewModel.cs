@@ -552,7 +552,7 @@ public sealed partial class MainViewModel : ObservableObject
         Stopwatch stopwatch = Stopwatch.StartNew();
         UninstallFlowResult result = await uninstallProgress.RunAsync(
             model.DisplayName,
-            indeterminate: false,
+            forced: false,
             () => coordinator.RunAsync(model));
         LogVerification(model, result);
         if (result.Status == UninstallFlowStatus.RebootRequired)
@@ -587,9 +587,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     private static void LogVerification(InstalledApplication model, UninstallFlowResult result)
     {
-        // Only a delayed success and a NotRemoved result are logged here; other statuses log
+        // Only a delayed success and a StillPresent result are logged here; other statuses log
         // nothing.
-        if (result.Status == UninstallFlowStatus.Success && result.Verification.ConfirmedAfterRetry)
+        if (result.Status == UninstallFlowStatus.Removed && result.Verification.ConfirmedAfterRetry)
         {
             Log.Information(
                 "Uninstall of {App} verified removed after {Checks} checks over {WaitMs}ms — the uninstaller exited but removal completed asynchronously (re-check confirmed it gone)",
@@ -599,7 +599,7 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
 
-        if (result.Status == UninstallFlowStatus.NotRemoved)
+        if (result.Status == UninstallFlowStatus.StillPresent)
         {
             Log.Warning(
                 "Uninstall of {App} still present after {Checks} checks over {WaitMs}ms — the uninstaller exited (exit code {ExitCode}) but the app remains registered",
@@ -652,7 +652,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (storePackages.Count > 0)
         {
             (int okStore, int failedStore) = await uninstallProgress.RunAsync(
-                $"{storePackages.Count} Windows apps", indeterminate: false,
+                $"{storePackages.Count} Windows apps", forced: false,
                 () => storeUninstall.UninstallManyAsync(storePackages));
             // Store results get their own dialog before the desktop batch begins.
             windowsAppsDialogs.ShowBatchResult(okStore, failedStore);
@@ -672,7 +672,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             result = await uninstallProgress.RunAsync(
                 $"{apps.Count} programs",
-                indeterminate: false,
+                forced: false,
                 () => batchCoordinator.RunAsync(apps));
         }
 
@@ -730,7 +730,7 @@ public sealed partial class MainViewModel : ObservableObject
         // The plan is built on the thread pool under an indeterminate progress, since its length
         // is unknown.
         RemovalPlan plan = await uninstallProgress.RunAsync(
-            model.DisplayName, indeterminate: true,
+            model.DisplayName, forced: true,
             () => Task.Run(() => forcedUninstaller.BuildPlan(model)));
         UninstallReport? report = await ReviewAndQuarantineAsync(plan);
         stopwatch.Stop();
@@ -789,7 +789,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             result = await uninstallProgress.RunAsync(
                 $"{apps.Count} programs",
-                indeterminate: true,
+                forced: true,
                 () => batchForcedCoordinator.RunAsync(apps));
         }
 

@@ -1,6 +1,10 @@
 namespace ZalsaNia.App.ViewModels;
 
-/// <summary>
-/// The tabs of the privacy screen.
-/// </summary>
-public enum PrivacyTab { BrowserHistory, WindowsHistory }
+/// <summary>Which kind of history the Privacy page is showing.</summary>
+public enum PrivacyTab
+{
+    /// <summary>Browsing history.</summary>
+    BrowserHistory,
+    /// <summary>Windows history: Explorer's recent lists plus Office's recently opened files.</summary>
+    WindowsHistory,
+}

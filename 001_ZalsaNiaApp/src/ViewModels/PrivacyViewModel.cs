@@ -3,15 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace ZalsaNia.App.ViewModels;
 
-/// <summary>Which kind of history the Privacy page is showing.</summary>
-public enum PrivacyTab
-{
-    /// <summary>Browsing history.</summary>
-    BrowserHistory,
-    /// <summary>Windows history: Explorer's recent lists plus Office's recently opened files.</summary>
-    WindowsHistory,
-}
-
 /// <summary>
 /// Drives the unified Privacy page. It shows browsing history and Windows history in one
 /// place with one selector. The page reuses the two existing view models and routes

@@ -153,8 +153,8 @@ public sealed partial class QuarantineViewModel : ObservableObject
         await _progress.RunAsync(
             new EmptyProgressCopy(
                 Title: "Emptying the Quarantine…",
-                Hint: $"Permanently deleting {count} backup{(count == 1 ? "" : "s")} — this can't be undone.",
-                DoneHint: $"{count} item{(count == 1 ? "" : "s")} deleted for good. Your quarantine is now empty."),
+                Subtitle: $"Permanently deleting {count} backup{(count == 1 ? "" : "s")} — this can't be undone.",
+                CompletionDetail: $"{count} item{(count == 1 ? "" : "s")} deleted for good. Your quarantine is now empty."),
             count,
             () => _store.DeleteAllAsync()).ConfigureAwait(true);
 

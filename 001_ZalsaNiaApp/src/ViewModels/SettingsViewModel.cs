@@ -322,9 +322,9 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// The links are read from the current config on every access and are not cached in the view
     /// model.
     /// </summary>
-    public string PrivacyUrl => _config.Current.Links.PrivacyPolicy;
-    public string LicenseUrl => _config.Current.Links.License;
-    public string SupportUrl => _config.Current.Links.Support;
+    public string? PrivacyUrl => _config.Current.Links.PrivacyPolicy;
+    public string? LicenseUrl => _config.Current.Links.License;
+    public string? SupportUrl => _config.Current.Links.Support;
 
     [RelayCommand]
     private void OpenUrl(string? url)
@@ -361,19 +361,19 @@ public sealed partial class SettingsViewModel : ObservableObject
             => new FileRemoval(new FileSystemEntry(path, IsDirectory: true, SizeBytes: bytes), confidence, "Sample leftover (preview).");
 
         RemovalAction Registry(string keyPath, Confidence confidence)
-            => new RegistryRemoval(new RegistryEntry(RegistryHive.HKLM, keyPath), confidence, "Sample leftover (preview).");
+            => new RegistryRemoval(new RegistryEntry(RegistryHive.LocalMachine, keyPath, null, null), confidence, "Sample leftover (preview).");
 
         // The app Id and InstallLocation stay the same in both branches; only the name, publisher
         // and version change between the leftovers sample and the clean sample.
         var app = new InstalledApplication(
             Id: "audacity-preview",
-            Name: withLeftovers ? "Audacity" : "Core Temp",
+            DisplayName: withLeftovers ? "Audacity" : "Core Temp",
             Publisher: withLeftovers ? "Muse Group" : "ALCPU",
-            Version: withLeftovers ? "3.4.2" : "1.20.1",
+            DisplayVersion: withLeftovers ? "3.4.2" : "1.20.1",
             InstallLocation: @"C:\Program Files\Audacity",
             UninstallString: null,
             QuietUninstallString: null,
-            EstimatedSizeKb: null,
+            EstimatedSizeBytes: null,
             InstallDate: null);
 
         // The clean preview uses an empty action list, which gives the flyout's no-leftovers
@@ -382,8 +382,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         ?
         [
             Folder(@"C:\Program Files\Audacity", 186L * 1024 * 1024, Confidence.High),
-            Folder(@"C:\Users\you\AppData\Roaming\Audacity", 42L * 1024 * 1024, Confidence.Medium),
-            Registry(@"Software\Classes\.aup3", Confidence.Medium),
+            Folder(@"C:\Users\you\AppData\Roaming\Audacity", 42L * 1024 * 1024, Confidence.High),
+            Registry(@"Software\Classes\.aup3", Confidence.High),
             Folder(@"C:\Program Files\Common Files\FFmpeg", 38L * 1024 * 1024, Confidence.Low),
         ]
         : [];

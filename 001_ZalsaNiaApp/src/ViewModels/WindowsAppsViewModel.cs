@@ -90,7 +90,7 @@ public sealed partial class WindowsAppsViewModel : ObservableObject
         {
             // The inventory read runs on the thread pool, and the UI context is kept for the
             // continuation because Apps is bound to the view and must be changed on the UI thread.
-            var packages = await Task.Run(async () => await _inventory.GetAllAsync().ConfigureAwait(false)).ConfigureAwait(true);
+            var packages = await Task.Run(_inventory.List).ConfigureAwait(true);
 
             // Selection is cleared before the old rows are dropped so SelectedCount falls to zero;
             // the old rows are discarded still subscribed to OnAppSelectionChanged.

@@ -1,3 +1,0 @@
-using ZalsaNia.Core;
-
-namespace ZalsaNia.App.Telemetry;
