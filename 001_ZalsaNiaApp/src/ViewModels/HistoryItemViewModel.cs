@@ -8,6 +8,12 @@ namespace ZalsaNia.App.ViewModels;
 /// <summary>One browser profile's history artifact, wrapped for the checkbox tree.</summary>
 public sealed class HistoryItemViewModel : ICleanerRow
 {
+    public HistoryItemViewModel(HistoryItem item)
+    {
+        Item = item;
+        SizeDisplay = ByteSizeFormatter.Format(item.SizeBytes);
+    }
+
     public HistoryItem Item { get; }
     public string Browser => Item.Browser;
     public string Profile => Item.Profile;

@@ -5,6 +5,13 @@ namespace ZalsaNia.App.ViewModels;
 /// <summary>One recent-file-history item as a selectable cleaner row.</summary>
 public sealed class MruItemViewModel : ICleanerRow
 {
+    /// <summary>The group is the heading the item is listed under (Explorer or Office).</summary>
+    public MruItemViewModel(MruItem item, string group)
+    {
+        Item = item;
+        Group = group;
+    }
+
     /// <summary>
     /// Category, path and count are read through from this item on every access, not copied.
     /// </summary>
