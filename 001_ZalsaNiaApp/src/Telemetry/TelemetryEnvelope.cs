@@ -58,7 +58,8 @@ public sealed record TelemetryEnvelope
             return new WindowsPrincipal(id).IsInRole(WindowsBuiltInRole.Administrator);
         }
         catch (Exception ex) when (ex is System.Security.SecurityException
-                                      or UnauthorizedAccessException)
+                                      or UnauthorizedAccessException
+                                      or PlatformNotSupportedException)
         {
             // If elevation cannot be determined, it is reported as not elevated rather than
             // failing the whole capture.
