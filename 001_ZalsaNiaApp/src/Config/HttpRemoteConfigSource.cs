@@ -11,6 +11,9 @@ namespace ZalsaNia.App.Config;
 /// </summary>
 public sealed class HttpRemoteConfigSource : IRemoteConfigSource
 {
+    /// <summary>Where the signed config is published: an .example host, like the telemetry endpoints.</summary>
+    public const string DefaultConfigUrl = "https://config.example/api/config/app.json";
+
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(8);
     private const string SignatureSuffix = ".sig";
 
