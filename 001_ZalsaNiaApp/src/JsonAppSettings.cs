@@ -9,7 +9,7 @@ namespace ZalsaNia.App;
 /// whole settings document immediately; writes survive a crash mid-save by going through a temp
 /// file + atomic move. A missing or corrupt file silently yields the defaults, so the app always
 /// starts.</summary>
-public sealed class JsonAppSettings : IAppSettings
+public sealed class JsonAppSettings : IAppSettings, IMonitoringSettings
 {
     /// <summary>
     /// Enums are stored by name, so reordering enum members keeps old files readable; an unknown
@@ -165,6 +165,18 @@ public sealed class JsonAppSettings : IAppSettings
         set => Update(_data with { ConfirmBeforePermanentDelete = value });
     }
 
+    public bool WatchOutsideUninstalls
+    {
+        get => _data.WatchOutsideUninstalls;
+        set => Update(_data with { WatchOutsideUninstalls = value });
+    }
+
+    public bool ShowDetectionFlyout
+    {
+        get => _data.ShowDetectionFlyout;
+        set => Update(_data with { ShowDetectionFlyout = value });
+    }
+
     private void Update(Data updated)
     {
         lock (_gate)
@@ -234,5 +246,9 @@ public sealed class JsonAppSettings : IAppSettings
         bool NotifyQuarantineLimit = true,
         QuarantineRetention Retention = QuarantineRetention.Days30,
         QuarantineSizeLimit SizeLimit = QuarantineSizeLimit.Gb2,
-        bool ConfirmBeforePermanentDelete = true);
+        bool ConfirmBeforePermanentDelete = true,
+        // Watching starts off: turning it on is what registers the logon task that keeps it
+        // running.
+        bool WatchOutsideUninstalls = false,
+        bool ShowDetectionFlyout = true);
 }

@@ -1,0 +1,25 @@
+using ZalsaNia.App.Config;
+using ZalsaNia.Core.Updates;
+
+namespace ZalsaNia.App;
+
+/// <summary>
+/// The update manifest is the signed config's Update section, so the latest release is whatever
+/// the current config names; a refresh of the config is what brings news of a release.
+/// </summary>
+public sealed class ConfigReleaseSource : IReleaseSource
+{
+    private readonly IConfigService _config;
+
+    public ConfigReleaseSource(IConfigService config) => _config = config;
+
+    /// <summary>Null when the config names no parseable version or no download address.</summary>
+    public Task<ReleaseInfo?> GetLatestAsync(CancellationToken ct = default)
+    {
+        var update = _config.Current.Update;
+        var release = Version.TryParse(update.LatestVersion, out var version) && !string.IsNullOrWhiteSpace(update.DownloadUrl)
+            ? new ReleaseInfo(version, update.DownloadUrl)
+            : null;
+        return Task.FromResult(release);
+    }
+}
