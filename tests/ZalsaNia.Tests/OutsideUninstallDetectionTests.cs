@@ -1,0 +1,74 @@
+using Xunit;
+using ZalsaNia.App;
+using ZalsaNia.Core;
+using ZalsaNia.Core.Abstractions;
+using ZalsaNia.Core.Applications;
+using ZalsaNia.Core.Detection;
+using ZalsaNia.Core.Removal;
+
+namespace ZalsaNia.Tests;
+
+/// <summary>
+/// Outside-uninstall detection with the flyout's "Always ignore" kept in the JSON ignored-app
+/// store and read back by a new store, as the next start of the program does.
+/// </summary>
+public sealed class OutsideUninstallDetectionTests : IDisposable
+{
+    private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+    private readonly string _dir = Directory.CreateTempSubdirectory("zalsania-ignored-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    [Fact]
+    public async Task An_app_always_ignored_before_a_reload_is_not_reported_when_it_disappears()
+    {
+        var file = Path.Combine(_dir, "ignored-apps.json");
+        // "Always ignore" twice, in another casing than the registry's key name.
+        await new JsonIgnoredAppStore(file).IgnoreAsync("alphatool");
+        await new JsonIgnoredAppStore(file).IgnoreAsync("ALPHATOOL");
+
+        var registry = new UninstallKeys();
+        registry.Add("AlphaTool", "Alpha Tool");
+        registry.Add("BetaTool", "Beta Tool");
+        var reloaded = new JsonIgnoredAppStore(file);
+        var detector = new OutsideUninstallDetector(
+            new ApplicationInventory(registry),
+            new LeftoverScanner(new EmptyFileSystem(), registry, new LeftoverScanOptions([])),
+            new SharedComponentGuard([]),
+            reloaded);
+        detector.Prime();
+
+        registry.Remove("AlphaTool");
+        registry.Remove("BetaTool");
+        var found = await detector.ReconcileAsync();
+
+        Assert.Equal("BetaTool", Assert.Single(found).RemovedApp.Id);
+        Assert.Single(await reloaded.GetIgnoredIdsAsync());
+    }
+
+    /// <summary>Programs under the machine's Uninstall key, each with only a display name.</summary>
+    private sealed class UninstallKeys : IRegistryReader
+    {
+        private readonly Dictionary<string, string> _apps = new(StringComparer.OrdinalIgnoreCase);
+
+        public void Add(string id, string displayName) => _apps[id] = displayName;
+
+        public void Remove(string id) => _apps.Remove(id);
+
+        public IEnumerable<RegistryEntry> Enumerate(RegistryHive hive, string keyPath) =>
+            hive == RegistryHive.LocalMachine && keyPath.Equals(UninstallKey, StringComparison.OrdinalIgnoreCase)
+                ? _apps.Select(a => new RegistryEntry(hive, $@"{UninstallKey}\{a.Key}", "DisplayName", a.Value)).ToList()
+                : [];
+    }
+
+    private sealed class EmptyFileSystem : IFileSystemReader
+    {
+        public IEnumerable<FileSystemEntry> Enumerate(string rootPath) => [];
+
+        public bool Exists(string path) => false;
+
+        public IEnumerable<FileSystemEntry> EnumerateChildren(string path) => [];
+
+        public string? TryReadText(string path) => null;
+    }
+}
