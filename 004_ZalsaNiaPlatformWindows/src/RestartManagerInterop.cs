@@ -28,7 +28,7 @@ internal static class RestartManagerInterop
     private static extern int RmStartSession(out uint pSessionHandle, int dwSessionFlags, string strSessionKey);
 
     [DllImport("rstrtmgr.dll", CharSet = CharSet.Unicode)]
-    internal static extern int RmRegisterResources(uint pSessionHandle, uint nFiles, string[] rgsFilenames,
+    internal static extern int RmRegisterResources(uint pSessionHandle, uint nFiles, string[]? rgsFilenames,
         uint nApplications, RM_UNIQUE_PROCESS[]? rgApplications, uint nServices, string[]? rgsServiceNames);
 
     [DllImport("rstrtmgr.dll")]

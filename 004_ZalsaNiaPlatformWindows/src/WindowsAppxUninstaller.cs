@@ -22,7 +22,7 @@ public sealed class WindowsAppxUninstaller : IAppxUninstaller
 
             // Success is judged only by an empty ErrorText on the deployment result.
             return string.IsNullOrEmpty(deployment.ErrorText)
-                       ? new AppxRemovalResult(AppxRemovalOutcome.Removed, null)
+                       ? new AppxRemovalResult(AppxRemovalOutcome.Completed, null)
                        : new AppxRemovalResult(AppxRemovalOutcome.Failed, deployment.ErrorText);
         }
         catch (OperationCanceledException)

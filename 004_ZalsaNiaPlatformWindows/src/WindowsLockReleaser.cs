@@ -93,7 +93,7 @@ public sealed class WindowsLockReleaser : ILockReleaser
             var stillHolding = FindHolders(files).Select(h => h.Process.ProcessId).ToHashSet();
 
             var (stopped, escalated) = Escalate(toStop, stillHolding, files, ct);
-            var shellRestarted = stopped.Any(p => p.Kind == LockingProcessKind.ShellSession) && RestartShell();
+            var shellRestarted = stopped.Any(p => p.Kind == LockingProcessKind.Explorer) && RestartShell();
 
             return new LockReleaseResult(stopped, skipped, escalated, shellRestarted);
         }

@@ -67,7 +67,7 @@ public sealed class WindowsNativeUninstaller : INativeUninstaller
 
         var command = UninstallCommand.Parse(raw is null ? null : Environment.ExpandEnvironmentVariables(raw), File.Exists);
         if (command is null)
-            return new NativeUninstallResult(NativeUninstallOutcome.NoCommand, null, null);
+            return new NativeUninstallResult(NativeUninstallOutcome.NoUninstaller, null, null);
 
         ProcessTree tree;
         try
@@ -76,9 +76,9 @@ public sealed class WindowsNativeUninstaller : INativeUninstaller
         }
         catch (Win32Exception)
         {
-            // Only a start failure becomes Failed. Any other exception from the start is passed on
+            // Only a start failure becomes LaunchFailed. Any other exception from the start is passed on
             // to the caller.
-            return new NativeUninstallResult(NativeUninstallOutcome.Failed, null, raw);
+            return new NativeUninstallResult(NativeUninstallOutcome.LaunchFailed, null, raw);
         }
 
         using (tree)
@@ -133,13 +133,13 @@ public sealed class WindowsNativeUninstaller : INativeUninstaller
         }
     }
 
-    private static NativeUninstallResult Finished(ProcessTree tree, string raw)
+    private static NativeUninstallResult Finished(ProcessTree tree, string? raw)
     {
         var exitCode = tree.RootExitCode;
-        // Only the two reboot codes are taken as proven success. Any other code, 0 included, is
-        // reported as Finished together with the code.
-        var success = exitCode is ErrorSuccessRebootInitiated or ErrorSuccessRebootRequired;
-        return new NativeUninstallResult(success ? NativeUninstallOutcome.Succeeded : NativeUninstallOutcome.Finished, exitCode, raw);
+        // The two reboot codes mean the removal succeeded but needs a restart. Any other code, 0
+        // included, is reported as Completed together with the code; the caller verifies the removal.
+        var rebootRequired = exitCode is ErrorSuccessRebootInitiated or ErrorSuccessRebootRequired;
+        return new NativeUninstallResult(rebootRequired ? NativeUninstallOutcome.RebootRequired : NativeUninstallOutcome.Completed, exitCode, raw);
     }
 
     /// <summary>

@@ -108,10 +108,8 @@ public sealed class WindowsScheduledTaskController : IScheduledTaskController
 
                     var path = (string)task.Path;
                     items.Add(new StartupItem(
-                        StartupItemSource.TaskScheduler,
                         path,
                         (string)task.Name,
-                        string.Empty,
                         StartupItemKind.ScheduledTask,
                         (bool)task.Enabled,
                         SplitPath(path).Item1));
