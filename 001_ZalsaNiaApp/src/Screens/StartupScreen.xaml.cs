@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace ZalsaNia.App.Screens;
+
+public partial class StartupScreen : UserControl
+{
+    /// <summary>
+    /// Layout comes entirely from the XAML; this screen has no code-behind logic.
+    /// </summary>
+    public StartupScreen()
+    {
+        InitializeComponent();
+    }
+}
