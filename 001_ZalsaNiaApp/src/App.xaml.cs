@@ -48,7 +48,7 @@ public partial class App : Application
     /// <c>--resume</c> (the RunOnce entry IResumeScheduler writes) or <c>--tray</c> (the logon task);
     /// anything else is a normal start.
     /// </summary>
-    internal static AppLaunchMode LaunchModeFrom(IReadOnlyList<string> args) =>
+    private static AppLaunchMode LaunchModeFrom(IReadOnlyList<string> args) =>
         args.Contains("--resume", StringComparer.OrdinalIgnoreCase) ? AppLaunchMode.Resume
         : args.Contains("--tray", StringComparer.OrdinalIgnoreCase) ? AppLaunchMode.Tray
         : AppLaunchMode.Normal;
