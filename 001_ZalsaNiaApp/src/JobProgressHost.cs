@@ -65,9 +65,8 @@ public sealed class JobProgressHost : IUninstallProgress, IQuarantineProgress, I
     }
 
     /// <summary>
-    /// The work's number is bytes for the Recycle Bin but a count for the quarantine, so the
-    /// finished screen shows the item count and the caller's own completion line; a result of 0
-    /// means nothing was deleted.
+    /// The work returns the bytes it freed, which the quarantine cannot know, so the finished screen
+    /// shows the item count and the caller's own completion line.
     /// </summary>
     public async Task RunAsync(EmptyProgressCopy copy, int itemCount, Func<Task<long>> work)
     {
@@ -78,16 +77,8 @@ public sealed class JobProgressHost : IUninstallProgress, IQuarantineProgress, I
             ResultHeading = itemCount == 1 ? "item deleted" : "items deleted",
             ResultBody = completion,
         };
-        await ShowAsync(progress, itemCount, work, closeWhenDone: false, (vm, freed) =>
-        {
-            vm.ResultValue = itemCount.ToString("N0");
-            if (freed == 0)
-            {
-                vm.ResultIsPartial = true;
-                vm.PartialHeading = "Nothing was deleted";
-                vm.PartialBody = "Windows did not complete the deletion. Everything is still where it was.";
-            }
-        }).ConfigureAwait(true);
+        await ShowAsync(progress, itemCount, work, closeWhenDone: false,
+            (vm, _) => vm.ResultValue = itemCount.ToString("N0")).ConfigureAwait(true);
     }
 
     /// <summary>

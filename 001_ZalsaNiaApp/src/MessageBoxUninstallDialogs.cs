@@ -113,7 +113,7 @@ internal sealed class MessageBoxUninstallDialogs : IUninstallDialogs
 
     public Task<IReadOnlyList<RemovalAction>?> ReviewLeftoversAsync(RemovalPlan leftovers)
     {
-        var vm = new LeftoverReviewViewModel(leftovers);
+        var vm = new LeftoverReviewViewModel(leftovers, _settings);
         var win = new LeftoverReviewWindow { DataContext = vm, Owner = Application.Current?.MainWindow };
         // Returns null when the review is cancelled, so callers can tell "cancelled" apart from
         // approving an empty selection.

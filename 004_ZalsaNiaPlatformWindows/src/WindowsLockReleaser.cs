@@ -40,15 +40,23 @@ public sealed class WindowsLockReleaser : ILockReleaser
         StringComparer.OrdinalIgnoreCase,
         ".exe", ".dll", ".sys", ".ocx", ".cpl", ".drv", ".node", ".pyd");
 
+    private readonly Func<bool> _enabled;
+
+    /// <param name="enabled">Read before each release; when it says no, no program is closed.</param>
+    public WindowsLockReleaser(Func<bool> enabled)
+    {
+        _enabled = enabled;
+    }
+
     /// <summary>
-    /// Returns the empty result at once for an empty list, without starting a thread. Otherwise the
-    /// whole walk and all Restart Manager calls run on the thread pool, because each of them
-    /// blocks.
+    /// Returns the empty result at once for an empty list, or when closing programs is turned off,
+    /// without starting a thread. Otherwise the whole walk and all Restart Manager calls run on the
+    /// thread pool, because each of them blocks.
     /// </summary>
     public Task<LockReleaseResult> ReleaseAsync(IReadOnlyList<string> paths, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(paths);
-        if (paths.Count == 0)
+        if (paths.Count == 0 || !_enabled())
             return Task.FromResult(LockReleaseResult.Empty);
 
         // Every call opens its own Restart Manager session, so concurrent releases on different

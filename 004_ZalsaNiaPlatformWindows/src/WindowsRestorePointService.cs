@@ -25,9 +25,19 @@ public sealed class WindowsRestorePointService : IRestorePointService
     private const int ErrorServiceDisabled = 1058;
     private const int ErrorTimeout = 1460;
 
+    private readonly Func<bool> _enabled;
+
+    /// <param name="enabled">Read before each removal; when it says no, no point is made and the result is Skipped.</param>
+    public WindowsRestorePointService(Func<bool> enabled)
+    {
+        _enabled = enabled;
+    }
+
     public Task<RestorePointResult> CreateAsync(string description, CancellationToken ct = default) =>
-        // The snapshot can take a minute; it runs off the caller's thread.
-        Task.Run(() => new RestorePointResult(Create(description ?? string.Empty)), ct);
+        !_enabled()
+            ? Task.FromResult(new RestorePointResult(RestorePointOutcome.Skipped))
+            // The snapshot can take a minute; it runs off the caller's thread.
+            : Task.Run(() => new RestorePointResult(Create(description ?? string.Empty)), ct);
 
     private static RestorePointOutcome Create(string description)
     {

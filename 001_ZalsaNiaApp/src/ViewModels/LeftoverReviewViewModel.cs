@@ -6,16 +6,25 @@ namespace ZalsaNia.App.ViewModels;
 
 /// <summary>
 /// The leftover review: every action of a leftover plan as a tickable row, read back as the
-/// approved actions once the user confirms. Shared items are shown but cannot be ticked.
+/// approved actions once the user confirms. The PreSelect settings say which confidence levels
+/// start out ticked; Shared items are shown but cannot be ticked.
 /// </summary>
 public sealed partial class LeftoverReviewViewModel : ObservableObject
 {
-    public LeftoverReviewViewModel(RemovalPlan leftovers)
+    public LeftoverReviewViewModel(RemovalPlan leftovers, IAppSettings settings)
     {
-        // Each row starts ticked or not on its own (auto-removable items start ticked).
         Items = Rows(leftovers.Actions);
         foreach (var row in Items)
+        {
+            row.IsSelected = row.CanSelect && row.Action.Confidence switch
+            {
+                Confidence.Exact => settings.PreSelectExact,
+                Confidence.High => settings.PreSelectHigh,
+                Confidence.Low => settings.PreSelectLow,
+                _ => false,
+            };
             row.PropertyChanged += OnRowChanged;
+        }
         SelectedCount = CountSelected();
     }
 

@@ -45,15 +45,18 @@ public sealed partial class QuarantineViewModel : ObservableObject
     private readonly IQuarantineStore _store;
     private readonly IQuarantineDialogs _dialogs;
     private readonly IEmptyProgress _progress;
+    private readonly IAppSettings _settings;
 
     public QuarantineViewModel(
         IQuarantineStore store,
         IQuarantineDialogs dialogs,
-        IEmptyProgress emptyProgress)
+        IEmptyProgress emptyProgress,
+        IAppSettings settings)
     {
         _store = store;
         _dialogs = dialogs;
         _progress = emptyProgress;
+        _settings = settings;
         Items = new ObservableCollection<QuarantineItemViewModel>();
     }
 
@@ -120,7 +123,8 @@ public sealed partial class QuarantineViewModel : ObservableObject
     [RelayCommand]
     private async Task DeleteAsync(QuarantineItemViewModel? item)
     {
-        if (item is null || !await _dialogs.ConfirmDeleteAsync(item.Description).ConfigureAwait(true))
+        if (item is null || (_settings.ConfirmBeforePermanentDelete
+                             && !await _dialogs.ConfirmDeleteAsync(item.Description).ConfigureAwait(true)))
         {
             return;
         }
@@ -144,19 +148,25 @@ public sealed partial class QuarantineViewModel : ObservableObject
         // The count is taken before the dialog so the prompt, hint text and progress total all use
         // the same number.
         var count = Items.Count;
-        if (count == 0 || !await _dialogs.ConfirmDeleteAllAsync(count).ConfigureAwait(true))
+        if (count == 0 || (_settings.ConfirmBeforePermanentDelete
+                           && !await _dialogs.ConfirmDeleteAllAsync(count).ConfigureAwait(true)))
         {
             return;
         }
 
-        // The item count is passed as the ``total`` for the progress dialog.
+        // The item count is the progress total; the store reports entries, not bytes, so no bytes
+        // are claimed as freed.
         await _progress.RunAsync(
             new EmptyProgressCopy(
                 Title: "Emptying the Quarantine…",
                 Subtitle: $"Permanently deleting {count} backup{(count == 1 ? "" : "s")} — this can't be undone.",
                 CompletionDetail: $"{count} item{(count == 1 ? "" : "s")} deleted for good. Your quarantine is now empty."),
             count,
-            () => _store.DeleteAllAsync()).ConfigureAwait(true);
+            async () =>
+            {
+                await _store.DeleteAllAsync().ConfigureAwait(true);
+                return 0L;
+            }).ConfigureAwait(true);
 
         // Reload after emptying so IsEmpty turns true and the empty card is shown.
         await LoadAsync().ConfigureAwait(true);
