@@ -94,20 +94,21 @@ public partial class App : Application
         _ = config.RefreshAsync();
         var telemetry = new UninstallTelemetryService(_http, telemetryContext, runLog, versionText);
 
-        // Windows.
+        JsonAppSettings settings = _settings = new JsonAppSettings(Path.Combine(dataDir, "settings.json"));
+
+        // Windows. The restore point and the closing of locking programs follow their settings at each removal.
         var registry = new WindowsRegistryReader();
         var fileSystem = new WindowsFileSystemReader();
         var clock = new SystemClock();
         var shortcuts = new WindowsShortcutResolver();
         var quarantine = new WindowsQuarantineStore(Path.Combine(dataDir, "Quarantine"));
         var recycleBin = new WindowsRecycleBin();
-        var restorePoints = new WindowsRestorePointService();
+        var restorePoints = new WindowsRestorePointService(() => settings.CreateRestorePoint);
         var appxInventory = new WindowsAppxInventory();
         var snapshots = new SqliteSnapshotStore($"Data Source={Path.Combine(dataDir, "snapshots.db")}");
-        var lockReleaser = new PlanLockReleaser(new WindowsLockReleaser());
+        var lockReleaser = new PlanLockReleaser(new WindowsLockReleaser(() => settings.AutoCloseLockedPrograms));
 
         // The App's own stores and hosts.
-        _settings = new JsonAppSettings(Path.Combine(dataDir, "settings.json"));
         var pendingUninstalls = new JsonPendingUninstallStore(Path.Combine(dataDir, "pending-uninstalls.json"));
         var ignoredApps = new JsonIgnoredAppStore(Path.Combine(dataDir, "ignored-apps.json"));
         var toasts = new ToastService();
@@ -171,7 +172,7 @@ public partial class App : Application
                 new UpdateInstaller(_http, config), new MessageBoxUpdateDialogs()),
             telemetry,
             _monitor);
-        var quarantineScreen = new QuarantineViewModel(quarantine, new MessageBoxQuarantineDialogs(), progress);
+        var quarantineScreen = new QuarantineViewModel(quarantine, new MessageBoxQuarantineDialogs(), progress, _settings);
         var traced = new TracedProgramsViewModel(snapshots, new TraceUninstaller(snapshots, orchestrator, guard),
             new MessageBoxTracedProgramDialogs(), new TraceSerializer(), new TraceFileService(), new TraceArchiveDialogs(),
             progress, inventory, icons);
