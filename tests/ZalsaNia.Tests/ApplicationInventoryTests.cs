@@ -1,5 +1,4 @@
 using ZalsaNia.Core;
-using ZalsaNia.Core.Abstractions;
 using ZalsaNia.Core.Applications;
 using Xunit;
 
@@ -13,7 +12,7 @@ public sealed class ApplicationInventoryTests
     [Fact]
     public void Enumerate_ListsEachProgramOfTheUninstallKeysWithItsDetails()
     {
-        var registry = new InMemoryRegistry()
+        var registry = new MemoryRegistry()
             .Set(RegistryHive.LocalMachine, Uninstall, null, "the root's default value")
             .Set(RegistryHive.LocalMachine, $@"{Uninstall}\AcmeEditor", "DisplayName", "Acme Editor")
             .Set(RegistryHive.LocalMachine, $@"{Uninstall}\AcmeEditor", "Publisher", "Acme")
@@ -45,7 +44,7 @@ public sealed class ApplicationInventoryTests
     [InlineData("SystemComponent", "1")]
     public void Enumerate_LeavesOutAKeyWithoutADisplayNameOrMarkedAsSystemComponent(string valueName, string data)
     {
-        var registry = new InMemoryRegistry()
+        var registry = new MemoryRegistry()
             .Set(RegistryHive.LocalMachine, $@"{Uninstall}\Hidden", "DisplayName", valueName == "SystemComponent" ? "Runtime" : null)
             .Set(RegistryHive.LocalMachine, $@"{Uninstall}\Hidden", valueName, data);
 
@@ -55,7 +54,7 @@ public sealed class ApplicationInventoryTests
     [Fact]
     public void Enumerate_ListsAProgramUnderTwoRootsOnceWithTheMachineWide64BitEntry()
     {
-        var registry = new InMemoryRegistry()
+        var registry = new MemoryRegistry()
             .Set(RegistryHive.CurrentUser, $@"{Uninstall}\Shared", "DisplayName", "Shared (per user)")
             .Set(RegistryHive.LocalMachine, $@"{UninstallWow}\shared", "DisplayName", "Shared (32-bit)")
             .Set(RegistryHive.LocalMachine, $@"{Uninstall}\Shared", "DisplayName", "Shared");
@@ -63,27 +62,5 @@ public sealed class ApplicationInventoryTests
         var program = Assert.Single(new ApplicationInventory(registry).Enumerate());
 
         Assert.Equal("Shared", program.DisplayName);
-    }
-
-    /// <summary>
-    /// Follows WindowsRegistryReader's contract: a key's values and those of every key below it, each
-    /// with its own relative key path; nothing for a key that is not there.
-    /// </summary>
-    private sealed class InMemoryRegistry : IRegistryReader
-    {
-        private readonly List<RegistryEntry> _values = [];
-
-        public InMemoryRegistry Set(RegistryHive hive, string keyPath, string? valueName, string? data)
-        {
-            // A null data stands for a value that is not set at all.
-            if (data is not null)
-                _values.Add(new RegistryEntry(hive, keyPath, valueName, data));
-            return this;
-        }
-
-        public IEnumerable<RegistryEntry> Enumerate(RegistryHive hive, string keyPath) =>
-            _values.Where(v => v.Hive == hive &&
-                (v.KeyPath.Equals(keyPath, StringComparison.OrdinalIgnoreCase) ||
-                 v.KeyPath.StartsWith(keyPath + @"\", StringComparison.OrdinalIgnoreCase)));
     }
 }

@@ -1,5 +1,4 @@
 using ZalsaNia.Core;
-using ZalsaNia.Core.Abstractions;
 using ZalsaNia.Core.Applications;
 using Xunit;
 
@@ -16,18 +15,12 @@ public sealed class HunterResolverTests
     public void ResolveByExecutablePath_MatchesLocationsWrittenWithEitherSeparator(
         string installLocation, string executablePath, string? expectedId)
     {
-        var registry = new UninstallKeys(
+        var registry = new MemoryRegistry(
             new RegistryEntry(RegistryHive.LocalMachine, Uninstall + @"\Foo", "DisplayName", "Foo"),
             new RegistryEntry(RegistryHive.LocalMachine, Uninstall + @"\Foo", "InstallLocation", installLocation));
 
         var app = new HunterResolver(new ApplicationInventory(registry)).ResolveByExecutablePath(executablePath);
 
         Assert.Equal(expectedId, app?.Id);
-    }
-
-    private sealed class UninstallKeys(params RegistryEntry[] entries) : IRegistryReader
-    {
-        public IEnumerable<RegistryEntry> Enumerate(RegistryHive hive, string keyPath) =>
-            entries.Where(e => e.Hive == hive && e.KeyPath.StartsWith(keyPath + @"\", StringComparison.OrdinalIgnoreCase));
     }
 }

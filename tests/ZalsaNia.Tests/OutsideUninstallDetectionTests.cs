@@ -1,7 +1,6 @@
 using Xunit;
 using ZalsaNia.App;
 using ZalsaNia.Core;
-using ZalsaNia.Core.Abstractions;
 using ZalsaNia.Core.Applications;
 using ZalsaNia.Core.Detection;
 using ZalsaNia.Core.Removal;
@@ -27,48 +26,22 @@ public sealed class OutsideUninstallDetectionTests : IDisposable
         await new JsonIgnoredAppStore(file).IgnoreAsync("alphatool");
         await new JsonIgnoredAppStore(file).IgnoreAsync("ALPHATOOL");
 
-        var registry = new UninstallKeys();
-        registry.Add("AlphaTool", "Alpha Tool");
-        registry.Add("BetaTool", "Beta Tool");
+        var registry = new MemoryRegistry(
+            new RegistryEntry(RegistryHive.LocalMachine, $@"{UninstallKey}\AlphaTool", "DisplayName", "Alpha Tool"),
+            new RegistryEntry(RegistryHive.LocalMachine, $@"{UninstallKey}\BetaTool", "DisplayName", "Beta Tool"));
         var reloaded = new JsonIgnoredAppStore(file);
         var detector = new OutsideUninstallDetector(
             new ApplicationInventory(registry),
-            new LeftoverScanner(new EmptyFileSystem(), registry, new LeftoverScanOptions([])),
+            new LeftoverScanner(new MemoryFileSystem(), registry, new LeftoverScanOptions([])),
             new SharedComponentGuard([]),
             reloaded);
         detector.Prime();
 
-        registry.Remove("AlphaTool");
-        registry.Remove("BetaTool");
+        registry.Remove(RegistryHive.LocalMachine, $@"{UninstallKey}\AlphaTool");
+        registry.Remove(RegistryHive.LocalMachine, $@"{UninstallKey}\BetaTool");
         var found = await detector.ReconcileAsync();
 
         Assert.Equal("BetaTool", Assert.Single(found).RemovedApp.Id);
         Assert.Single(await reloaded.GetIgnoredIdsAsync());
-    }
-
-    /// <summary>Programs under the machine's Uninstall key, each with only a display name.</summary>
-    private sealed class UninstallKeys : IRegistryReader
-    {
-        private readonly Dictionary<string, string> _apps = new(StringComparer.OrdinalIgnoreCase);
-
-        public void Add(string id, string displayName) => _apps[id] = displayName;
-
-        public void Remove(string id) => _apps.Remove(id);
-
-        public IEnumerable<RegistryEntry> Enumerate(RegistryHive hive, string keyPath) =>
-            hive == RegistryHive.LocalMachine && keyPath.Equals(UninstallKey, StringComparison.OrdinalIgnoreCase)
-                ? _apps.Select(a => new RegistryEntry(hive, $@"{UninstallKey}\{a.Key}", "DisplayName", a.Value)).ToList()
-                : [];
-    }
-
-    private sealed class EmptyFileSystem : IFileSystemReader
-    {
-        public IEnumerable<FileSystemEntry> Enumerate(string rootPath) => [];
-
-        public bool Exists(string path) => false;
-
-        public IEnumerable<FileSystemEntry> EnumerateChildren(string path) => [];
-
-        public string? TryReadText(string path) => null;
     }
 }

@@ -30,13 +30,13 @@ public sealed class RebootResumeTests : IDisposable
         await new RebootResumeService(new JsonPendingUninstallStore(file), scheduler, clock).RecordAsync([app]);
 
         // After the restart the program is gone from the Uninstall keys, its folder is still there.
-        var registry = new EmptyRegistry();
-        var quarantine = new RecordingQuarantine();
+        var registry = new MemoryRegistry();
+        var quarantine = new MemoryQuarantineStore();
         var store = new JsonPendingUninstallStore(file);
         var resume = new ResumeCoordinator(
             store,
             new ApplicationInventory(registry),
-            new LeftoverScanner(new FolderOnlyFileSystem(InstallDir), registry, new LeftoverScanOptions([])),
+            new LeftoverScanner(new MemoryFileSystem(InstallDir), registry, new LeftoverScanOptions([])),
             new SharedComponentGuard([]),
             new UninstallOrchestrator(quarantine, clock));
 
@@ -47,14 +47,9 @@ public sealed class RebootResumeTests : IDisposable
         Assert.Equal("FooEditor", item.Application.Id);
         Assert.True(item.VerifiedRemoved);
         Assert.Equal(1, item.QuarantinedCount);
-        Assert.Equal(InstallDir, Assert.IsType<FileRemoval>(Assert.Single(quarantine.Actions)).Target.FullPath);
+        Assert.Equal(InstallDir, Assert.IsType<FileRemoval>(Assert.Single(quarantine.Quarantined)).Target.FullPath);
         Assert.Empty(await store.ListAsync());
         Assert.Empty(await new JsonPendingUninstallStore(file).ListAsync());
-    }
-
-    private sealed class FixedClock : IClock
-    {
-        public DateTimeOffset UtcNow { get; } = new(2025, 3, 1, 9, 0, 0, TimeSpan.Zero);
     }
 
     private sealed class CountingScheduler : IResumeScheduler
@@ -62,42 +57,5 @@ public sealed class RebootResumeTests : IDisposable
         public int Calls { get; private set; }
 
         public void ScheduleResumeOnNextLogon() => Calls++;
-    }
-
-    private sealed class EmptyRegistry : IRegistryReader
-    {
-        public IEnumerable<RegistryEntry> Enumerate(RegistryHive hive, string keyPath) => [];
-    }
-
-    /// <summary>A disk holding one folder, empty inside.</summary>
-    private sealed class FolderOnlyFileSystem(string folder) : IFileSystemReader
-    {
-        public IEnumerable<FileSystemEntry> Enumerate(string rootPath) => [];
-
-        public bool Exists(string path) => string.Equals(path.TrimEnd('\\'), folder, StringComparison.OrdinalIgnoreCase);
-
-        public IEnumerable<FileSystemEntry> EnumerateChildren(string path) => [];
-
-        public string? TryReadText(string path) => null;
-    }
-
-    private sealed class RecordingQuarantine : IQuarantineStore
-    {
-        public List<RemovalAction> Actions { get; } = [];
-
-        public Task<QuarantineToken> QuarantineAsync(RemovalAction action, CancellationToken ct = default)
-        {
-            Actions.Add(action);
-            return Task.FromResult(new QuarantineToken(Guid.NewGuid().ToString()));
-        }
-
-        public Task RestoreAsync(QuarantineToken token, CancellationToken ct = default) => Task.CompletedTask;
-
-        public Task<IReadOnlyList<QuarantineEntry>> ListAsync(CancellationToken ct = default) =>
-            Task.FromResult<IReadOnlyList<QuarantineEntry>>([]);
-
-        public Task DeleteAsync(QuarantineToken token, CancellationToken ct = default) => Task.CompletedTask;
-
-        public Task<long> DeleteAllAsync(CancellationToken ct = default) => Task.FromResult(0L);
     }
 }

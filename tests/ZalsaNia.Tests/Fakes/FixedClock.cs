@@ -1,0 +1,8 @@
+using ZalsaNia.Core.Abstractions;
+
+namespace ZalsaNia.Tests;
+
+internal sealed class FixedClock : IClock
+{
+    public DateTimeOffset UtcNow { get; } = new(2025, 1, 1, 0, 0, 0, TimeSpan.Zero);
+}
