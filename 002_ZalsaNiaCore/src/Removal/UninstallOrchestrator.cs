@@ -84,6 +84,11 @@ public sealed class UninstallOrchestrator
                 // catch, where everything already moved is restored.
                 ct.ThrowIfCancellationRequested();
 
+                // What lies inside a folder already moved in this run went with it, so it is
+                // removed without a move of its own (its path no longer exists).
+                if (InsideMovedFolder(action, quarantined))
+                    continue;
+
                 var token = await store.QuarantineAsync(action, ct).ConfigureAwait(false);
                 quarantined.Add((action, token));
             }
@@ -91,7 +96,7 @@ public sealed class UninstallOrchestrator
             return new UninstallReport(
                 applicationId,
                 Succeeded: true,
-                Removed: [.. quarantined.Select(q => q.Action)],
+                Removed: toRemove,
                 Skipped: skipped,
                 FailureReason: null,
                 ranAt)
@@ -163,6 +168,18 @@ public sealed class UninstallOrchestrator
         }
 
         return notRestored.ToImmutable();
+    }
+
+    private static bool InsideMovedFolder(RemovalAction action, List<(RemovalAction Action, QuarantineToken Token)> quarantined) =>
+        action is FileRemoval file && quarantined.Any(q =>
+            q.Action is FileRemoval { Target.IsDirectory: true } folder && IsInside(file.Target.FullPath, folder.Target.FullPath));
+
+    // Windows takes '/' as well as '\' between the parts of a path.
+    private static bool IsInside(string path, string folder)
+    {
+        folder = folder.TrimEnd('\\', '/');
+        return path.Length > folder.Length && path[folder.Length] is '\\' or '/'
+            && path.StartsWith(folder, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
