@@ -56,6 +56,21 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        try
+        {
+            await StartAsync(e);
+        }
+        catch (Exception ex)
+        {
+            // With no window or tray icon the program would stay alive unseen, so a failed start ends it.
+            Log.Fatal(ex, "ZalsaNia could not start");
+            MessageBox.Show(ex.Message, "ZalsaNia could not start", MessageBoxButton.OK, MessageBoxImage.Error);
+            Shutdown(1);
+        }
+    }
+
+    private async Task StartAsync(StartupEventArgs e)
+    {
         // The tray keeps the program alive with no window open, so it ends only through ExitProgram.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         AppLaunchMode mode = LaunchModeFrom(e.Args);
@@ -136,12 +151,12 @@ public partial class App : Application
             await ResumeAsync(new ResumeCoordinator(pendingUninstalls, inventory, leftoverScanner, guard, orchestrator), toasts);
         }
 
-        var uninstallDialogs = new MessageBoxUninstallDialogs(new WindowsFileLockInspector(), _settings);
+        var uninstallDialogs = new MessageBoxUninstallDialogs(new WindowsFileLockInspector(), settings);
         var leftoverCleanup = new LeftoverCleanupService(uninstallDialogs, progress, orchestrator, lockReleaser, toasts);
         var flyout = new DetectionFlyout(leftoverCleanup, ignoredApps, toasts, icons);
         _monitor = new OutsideUninstallMonitor(new WindowsUninstallKeyWatcher(),
             new OutsideUninstallDetector(inventory, leftoverScanner, guard, ignoredApps),
-            flyout, _settings, new SelfUninstallSignal());
+            flyout, settings, new SelfUninstallSignal());
 
         var windowsAppsDialogs = new MessageBoxWindowsAppsDialogs();
         var storeUninstall = new StoreUninstallService(
@@ -172,7 +187,7 @@ public partial class App : Application
                 new UpdateInstaller(_http, config), new MessageBoxUpdateDialogs()),
             telemetry,
             _monitor);
-        var quarantineScreen = new QuarantineViewModel(quarantine, new MessageBoxQuarantineDialogs(), progress, _settings);
+        var quarantineScreen = new QuarantineViewModel(quarantine, new MessageBoxQuarantineDialogs(), progress, settings);
         var traced = new TracedProgramsViewModel(snapshots, new TraceUninstaller(snapshots, orchestrator, guard),
             new MessageBoxTracedProgramDialogs(), new TraceSerializer(), new TraceFileService(), new TraceArchiveDialogs(),
             progress, inventory, icons);
@@ -192,7 +207,7 @@ public partial class App : Application
             new RecycleBinViewModel(recycleBin, new MessageBoxRecycleBinDialogs(), progress));
         var deepClean = new DeepCleanViewModel(
             new DeepCleanScanner(registry, fileSystem, inventory, guard, WindowsLocations.DeepClean, shortcuts),
-            orchestrator, new MessageBoxDeepCleanDialogs(), progress, _settings);
+            orchestrator, new MessageBoxDeepCleanDialogs(), progress, settings);
         var privacy = new PrivacyViewModel(
             new HistoryViewModel(new HistoryScanner(fileSystem, WindowsLocations.History), new HistoryCleaner(recycleBin),
                 new MessageBoxHistoryDialogs(), progress),
@@ -201,8 +216,16 @@ public partial class App : Application
         var safeSurfing = new SafeSurfingViewModel(
             new ExtensionRiskScanner(browserScanner, riskSource, WindowsLocations.ExtensionRisk),
             riskSource, quarantine, new MessageBoxSafeSurfingDialogs(), toasts);
-        var settingsScreen = new SettingsViewModel(theme, _settings, _settings, flyout, new LogonTaskRegistrar(), toasts,
+        var settingsScreen = new SettingsViewModel(theme, settings, settings, flyout, new LogonTaskRegistrar(), toasts,
             config, telemetryContext);
+        // Turning watching on in Settings starts the monitor now; Start itself checks the setting.
+        settingsScreen.PropertyChanged += (_, args) =>
+        {
+            if (args.PropertyName == nameof(SettingsViewModel.WatchOutsideUninstalls) && config.Current.Features.OutsideUninstallWatcher)
+            {
+                _monitor.Start();
+            }
+        };
         var shell = new ShellViewModel(theme, programs, quarantineScreen,
             new DashboardViewModel(programs, quarantineScreen, junkScanner, devToolScanner, autorunScanner, traced, toasts),
             settingsScreen, traced, startup, cleanup, deepClean, privacy, safeSurfing, toasts, config);
@@ -229,7 +252,7 @@ public partial class App : Application
             _monitor.Start();
         }
 
-        _ = PurgeExpiredAsync(new QuarantineRetentionService(quarantine, clock), _settings.Retention);
+        _ = PurgeExpiredAsync(new QuarantineRetentionService(quarantine, clock), settings.Retention);
     }
 
     protected override void OnExit(ExitEventArgs e)
@@ -260,12 +283,13 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// With MinimizeToTray on, closing only hides the window behind a tray icon, in any launch mode.
-    /// The setting is read at each close, so a change in Settings applies at once.
+    /// With MinimizeToTray on, closing only hides the window behind a tray icon, in any launch mode, and
+    /// once the program lives in the tray it stays there until Exit. The setting is read at each close,
+    /// so a change in Settings applies at once.
     /// </summary>
     private void OnShellClosing(object? sender, CancelEventArgs e)
     {
-        if (_exiting || _settings is not { MinimizeToTray: true })
+        if (_exiting || (_tray is null && _settings is not { MinimizeToTray: true }))
         {
             return;
         }
@@ -294,7 +318,8 @@ public partial class App : Application
     {
         try
         {
-            ResumeResult result = await resume.RunAsync().ConfigureAwait(true);
+            // The scan and the moves stay off the UI thread.
+            ResumeResult result = await Task.Run(() => resume.RunAsync()).ConfigureAwait(true);
             foreach (ResumeItem item in result.Items)
             {
                 Log.Information("Resumed uninstall of {App}: removed {Removed}, {Count} leftover(s) quarantined",

@@ -41,7 +41,8 @@ public sealed class AppIconLoader : IAppIconLoader
                 ? LoadImage(path)
                 : LoadIcon(path, index);
         }
-        catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException or ExternalException)
+        catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException or ExternalException
+                                       or FormatException or UnauthorizedAccessException)
         {
             // A damaged image or icon resource leaves the row on its placeholder.
             return null;

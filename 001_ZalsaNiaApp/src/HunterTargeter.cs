@@ -83,12 +83,15 @@ public sealed class HunterTargeter : IHunterTargeter
         };
         overlay.Closed += (_, _) =>
         {
-            // The layer is gone by now, so the point finds the window the user clicked on.
-            done.TrySetResult(picked is { } point ? ExecutableAt(point) : null);
+            // The layer is gone by now, so the point finds the window the user clicked on. The main
+            // window is restored first, so a dialog the caller opens next is not owned by a minimized one.
+            var executable = picked is { } point ? ExecutableAt(point) : null;
             if (restoreState is { } state)
             {
                 main!.WindowState = state;
             }
+
+            done.TrySetResult(executable);
         };
         overlay.Show();
         overlay.Activate();

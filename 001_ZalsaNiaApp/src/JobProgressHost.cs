@@ -95,7 +95,10 @@ public sealed class JobProgressHost : IUninstallProgress, IQuarantineProgress, I
     {
         var window = new JobProgressWindow { DataContext = progress, Owner = Application.Current?.MainWindow };
         var closed = false;
+        var running = true;
         window.Closed += (_, _) => closed = true;
+        // Closed while the job runs, the window would free the screen behind it for a second job.
+        window.Closing += (_, e) => e.Cancel = running;
 
         Task<T>? job = null;
         // The work starts once the window is up. ShowDialog keeps the UI responsive underneath
@@ -114,10 +117,12 @@ public sealed class JobProgressHost : IUninstallProgress, IQuarantineProgress, I
             catch
             {
                 // A failed job has no finished screen; the caller gets the exception.
+                running = false;
                 if (!closed) window.Close();
                 throw;
             }
 
+            running = false;
             if (closeWhenDone)
             {
                 if (!closed) window.Close();

@@ -11,7 +11,8 @@ namespace ZalsaNia.App;
 /// <summary>
 /// Fetches the release's installer into the temp folder, refuses it when it does not match the
 /// config's <c>Update.InstallerSha256</c> (when the config gives one), and starts it. Every
-/// failure throws, which the update service reports as a failed download.
+/// failure throws, which the update service reports as a failed download; once it is started the
+/// program exits, as the interface expects.
 /// </summary>
 public sealed class UpdateInstaller : IUpdateInstaller
 {
@@ -62,7 +63,9 @@ public sealed class UpdateInstaller : IUpdateInstaller
             }
         }
 
-        // The shell starts it, so an installer that needs administrator rights gets its UAC prompt.
+        // The shell starts it, so an installer that needs administrator rights gets its UAC prompt. The
+        // program then exits, so the installer can replace its files.
         Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
+        System.Windows.Application.Current?.Dispatcher.Invoke(() => System.Windows.Application.Current.Shutdown());
     }
 }

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace ZalsaNia.Platform.Windows;
@@ -16,9 +17,12 @@ internal sealed class ProcessTree : IDisposable
     private const uint CreateSuspended = 0x00000004;
     private const int JobObjectBasicAccountingInformation = 1;
     private const uint WaitObject0 = 0;
+    private const int ErrorElevationRequired = 740;
 
     private nint _job;
     private nint _process;
+    // Set for an uninstaller the shell started elevated; it owns the process handle.
+    private Process? _elevated;
 
     private ProcessTree(nint job, nint process)
     {
@@ -46,6 +50,8 @@ internal sealed class ProcessTree : IDisposable
         {
             var error = Marshal.GetLastWin32Error();
             CloseHandle(job);
+            if (error == ErrorElevationRequired)
+                return StartElevated(executable, arguments);
             throw new Win32Exception(error);
         }
 
@@ -54,6 +60,21 @@ internal sealed class ProcessTree : IDisposable
         ResumeThread(info.hThread);
         CloseHandle(info.hThread);
         return new ProcessTree(job, info.hProcess);
+    }
+
+    /// <summary>
+    /// An uninstaller that asks for administrator rights can only be started through the shell, with the
+    /// elevation prompt; it runs outside the job, so only the launched process itself is followed.
+    /// Declining the prompt throws as any failed start does.
+    /// </summary>
+    private static ProcessTree StartElevated(string executable, string? arguments)
+    {
+        var process = Process.Start(new ProcessStartInfo(executable, arguments ?? string.Empty)
+        {
+            UseShellExecute = true,
+            Verb = "runas",
+        }) ?? throw new Win32Exception(ErrorElevationRequired);
+        return new ProcessTree(0, process.Handle) { _elevated = process };
     }
 
     /// <summary>True while the launched process or any process of its family still runs.</summary>
@@ -67,7 +88,9 @@ internal sealed class ProcessTree : IDisposable
 
     public void Dispose()
     {
-        if (_process != 0)
+        if (_elevated is not null)
+            _elevated.Dispose();
+        else if (_process != 0)
             CloseHandle(_process);
         if (_job != 0)
             CloseHandle(_job);
@@ -75,8 +98,9 @@ internal sealed class ProcessTree : IDisposable
         _job = 0;
     }
 
+    // A null job handle would make Windows report the job this process itself may run in.
     private uint ActiveProcesses() =>
-        QueryInformationJobObject(_job, JobObjectBasicAccountingInformation, out var accounting,
+        _job != 0 && QueryInformationJobObject(_job, JobObjectBasicAccountingInformation, out var accounting,
             (uint)Marshal.SizeOf<JOBOBJECT_BASIC_ACCOUNTING_INFORMATION>(), 0)
             ? accounting.ActiveProcesses
             : 0;

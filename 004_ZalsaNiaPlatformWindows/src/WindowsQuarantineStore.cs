@@ -96,6 +96,8 @@ public sealed class WindowsQuarantineStore : IQuarantineStore
 
     private QuarantineToken QuarantinePath(string path)
     {
+        // One spelling of the path ('\' only, no "..") for the record, the staged deletions and the restore.
+        path = Path.GetFullPath(path);
         var isDirectory = Directory.Exists(path);
         if (!isDirectory && !File.Exists(path))
             throw new FileNotFoundException($"\"{path}\" no longer exists, so it was not quarantined.", path);
@@ -110,6 +112,13 @@ public sealed class WindowsQuarantineStore : IQuarantineStore
         try
         {
             staged = isDirectory ? MoveDirectoryIn(path, stored) : MoveFileIn(path, stored);
+        }
+        catch (PartlyPutBackException partly)
+        {
+            // The vault still holds what could not be put back, so it is recorded and stays restorable.
+            Save(new Record(id, QuarantineKind.Directory, path, DateTimeOffset.UtcNow, Restored: false, path,
+                storedName, partly.Staged, Value: null));
+            throw;
         }
         catch
         {
@@ -177,10 +186,20 @@ public sealed class WindowsQuarantineStore : IQuarantineStore
                 continue;
             }
 
-            // Put back everything already deleted, so the failure leaves the folder as it was.
-            _pendingDeletes.Cancel(staged);
-            MergeBack(stored, path);
-            throw Locked(remaining);
+            // Put back everything already deleted, so the failure leaves the folder as it was. Should
+            // that fall short, the vault copy is kept rather than lost.
+            var cancelled = _pendingDeletes.Cancel(staged);
+            string[] stillStaged = [.. staged.Where(p => !cancelled.Contains(p))];
+            try
+            {
+                MergeBack(stored, path);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                throw new PartlyPutBackException(path, stillStaged);
+            }
+
+            throw stillStaged.Length > 0 ? new PartlyPutBackException(path, stillStaged) : Locked(remaining);
         }
 
         return [.. staged];
@@ -345,6 +364,13 @@ public sealed class WindowsQuarantineStore : IQuarantineStore
                 File.SetAttributes(file, FileAttributes.Normal);
             Directory.Delete(path, recursive: true);
         }
+    }
+
+    /// <summary>A folder whose failed move could not be undone whole; the rest of it stays in the vault.</summary>
+    private sealed class PartlyPutBackException(string path, string[] staged)
+        : IOException($"\"{path}\" could not be put back whole after a file in it was found in use; what is missing from it is kept in Quarantine.")
+    {
+        public string[] Staged { get; } = staged;
     }
 
     private static bool Exists(string path) => File.Exists(path) || Directory.Exists(path);

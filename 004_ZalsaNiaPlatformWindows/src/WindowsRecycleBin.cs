@@ -20,6 +20,7 @@ public sealed class WindowsRecycleBin : IRecycleBin
     private const ushort FofNoConfirmation = 0x10;
     private const ushort FofAllowUndo = 0x40;
     private const ushort FofNoErrorUi = 0x400;
+    private const ushort FofWantNukeWarning = 0x4000;
     private const uint SherbNoConfirmation = 0x1;
     private const uint SherbNoProgressUi = 0x2;
     private const uint SherbNoSound = 0x4;
@@ -42,7 +43,8 @@ public sealed class WindowsRecycleBin : IRecycleBin
                     wFunc = FoDelete,
                     // The list is double-NUL terminated; the marshaller adds the second one.
                     pFrom = Path.GetFullPath(path) + "\0",
-                    fFlags = FofAllowUndo | FofNoConfirmation | FofSilent | FofNoErrorUi,
+                    // Without the nuke warning, an item too large for the bin would be deleted for good unasked.
+                    fFlags = FofAllowUndo | FofNoConfirmation | FofSilent | FofNoErrorUi | FofWantNukeWarning,
                 };
                 if (SHFileOperationW(ref operation) == 0 && !operation.fAnyOperationsAborted && !Exists(path))
                     sent.Add(path);

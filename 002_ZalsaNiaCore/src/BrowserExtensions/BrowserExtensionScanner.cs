@@ -142,7 +142,7 @@ public sealed class BrowserExtensionScanner
       if (versions.Count == 0) return empty;
       // Version folders ("1.2.3_0") are ordered by the version before the '_', so "10.0_0" comes after
       // "9.0_0"; a name that is no version sorts first.
-      var latest = versions.OrderBy(e => Version.TryParse(Path.GetFileName(e.FullPath).Split('_')[0], out var v) ? v : null)
+      var latest = versions.OrderBy(e => ParseVersion(Path.GetFileName(e.FullPath).Split('_')[0]))
          .ThenBy(e => Path.GetFileName(e.FullPath), StringComparer.OrdinalIgnoreCase).Last();
       var manifest = _fileSystem.TryReadText(Path.Combine(latest.FullPath, ManifestFile));
       if (manifest is null) return empty;
@@ -156,6 +156,10 @@ public sealed class BrowserExtensionScanner
       }
       catch (JsonException) { return empty; }
    }
+
+   // A single-number version ("10") is read as "10.0", which Version needs to parse it.
+   private static Version? ParseVersion(string text) =>
+      Version.TryParse(text.Contains('.') ? text : text + ".0", out var version) ? version : null;
 
    private static ImmutableArray<string> ChromiumHostPermissions(JsonElement manifest)
    {

@@ -30,30 +30,43 @@ public sealed class WorkspaceArtifactScanner
 
         foreach (string root in _roots.DiscoverRoots().Where(r => !string.IsNullOrWhiteSpace(r)))
         {
-            if (_fileSystem.Exists(root))
-                Collect(root, root, names, artifacts);
+            if (!_fileSystem.Exists(root))
+                continue;
+
+            // One walk of the root, which never follows links out of it. An artifact folder inside
+            // another one (node_modules in node_modules) counts as part of the outer one.
+            var sizes = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+            foreach (FileSystemEntry entry in _fileSystem.Enumerate(root))
+            {
+                string? artifact = OutermostArtifact(root, entry.FullPath, names);
+                if (artifact is null)
+                    continue;
+                if (entry.IsDirectory && artifact.Length == entry.FullPath.Length)
+                    sizes.TryAdd(artifact, 0);
+                else if (!entry.IsDirectory && artifact.Length < entry.FullPath.Length)
+                    sizes[artifact] = sizes.GetValueOrDefault(artifact) + entry.SizeBytes;
+            }
+
+            artifacts.AddRange(sizes.Select(a => new ProjectArtifact(root, Path.GetFileName(a.Key), a.Key, a.Value)));
         }
 
         return artifacts;
     }
 
-    // An artifact folder is not searched further, so a node_modules inside node_modules is counted once,
-    // as part of the outer one.
-    private void Collect(string root, string directory, HashSet<string> names, List<ProjectArtifact> artifacts)
+    // The path up to the first folder below the root that bears an artifact name, or null.
+    private static string? OutermostArtifact(string root, string path, HashSet<string> names)
     {
-        foreach (FileSystemEntry child in _fileSystem.EnumerateChildren(directory).Where(e => e.IsDirectory))
+        int start = root.TrimEnd('\\', '/').Length + 1;
+        while (start < path.Length)
         {
-            string name = Path.GetFileName(child.FullPath.TrimEnd('\\', '/'));
-            if (!names.Contains(name))
-            {
-                Collect(root, child.FullPath, names, artifacts);
-                continue;
-            }
-
-            long size = _fileSystem.Enumerate(child.FullPath)
-                .Where(e => !e.IsDirectory)
-                .Sum(e => e.SizeBytes);
-            artifacts.Add(new ProjectArtifact(root, name, child.FullPath, size));
+            int end = path.IndexOfAny(['\\', '/'], start);
+            if (end < 0)
+                end = path.Length;
+            if (names.Contains(path[start..end]))
+                return path[..end];
+            start = end + 1;
         }
+
+        return null;
     }
 }
