@@ -28,7 +28,7 @@ public sealed class JsonPendingUninstallStore : IPendingUninstallStore
         }
     }
 
-    /// <summary>Writes a file holding only <paramref name="pending"/>, as the interface asks.</summary>
+    /// <summary>Adds <paramref name="pending"/> to the file, in place of an earlier entry for the same program.</summary>
     public Task SaveAsync(PendingUninstall pending, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(pending);
@@ -37,7 +37,7 @@ public sealed class JsonPendingUninstallStore : IPendingUninstallStore
             try
             {
                 var tempPath = _filePath + ".tmp";
-                File.WriteAllText(tempPath, JsonSerializer.Serialize(new[] { pending }));
+                File.WriteAllText(tempPath, JsonSerializer.Serialize(Read().Where(p => p.Application.Id != pending.Application.Id).Append(pending)));
                 File.Move(tempPath, _filePath, overwrite: true);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

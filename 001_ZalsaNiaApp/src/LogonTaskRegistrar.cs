@@ -15,6 +15,7 @@ public sealed class LogonTaskRegistrar : ILogonTaskRegistrar
     private const int ActionExec = 0;
     private const int CreateOrUpdate = 6;
     private const int LogonInteractiveToken = 3;
+    private const int RunLevelHighest = 1;
 
     public bool IsRegistered() => WithTask(_ => true);
 
@@ -40,6 +41,9 @@ public sealed class LogonTaskRegistrar : ILogonTaskRegistrar
             definition = service.NewTask(0);
             definition.RegistrationInfo.Description = "Starts ZalsaNia in the tray at logon to watch for programs uninstalled outside it.";
             definition.Principal.LogonType = LogonInteractiveToken;
+            // The program requires administrator rights and Task Scheduler cannot show the
+            // elevation prompt, so the task starts it elevated.
+            definition.Principal.RunLevel = RunLevelHighest;
 
             triggers = definition.Triggers;
             trigger = triggers.Create(TriggerLogon);

@@ -210,10 +210,17 @@ internal sealed class MessageBoxUninstallDialogs : IUninstallDialogs
 
     public void ShowForceBatchResult(BatchForcedUninstallResult result)
     {
-        var text = $"Force-uninstalled {result.AppCount} application(s).";
+        var failed = result.Items.Where(i => !i.Succeeded).ToList();
+        var text = $"Force-uninstalled {result.AppCount - failed.Count} of {result.AppCount} application(s).";
         if (result.TotalQuarantined > 0)
         {
             text += $"\n\n{result.TotalQuarantined} item(s) were moved to the ZalsaNia quarantine (reversible).";
+        }
+
+        // A failed run was rolled back, so each of these is still installed.
+        if (failed.Count > 0)
+        {
+            text += "\n\nNot removed (rolled back):" + string.Concat(failed.Select(i => $"\n  • {i.Application.DisplayName}"));
         }
 
         MessageDialog.Inform("Force uninstall selected — result", text);

@@ -247,9 +247,9 @@ public sealed class WindowsQuarantineStore : IQuarantineStore
     {
         var name = target.ValueName ?? string.Empty;
         using var key = OpenKey(target.Hive, target.KeyPath)
-            ?? throw new IOException($"The registry key \"{target.KeyPath}\" no longer exists.");
+            ?? throw new FileNotFoundException($"The registry key \"{target.KeyPath}\" no longer exists.");
         var data = key.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames)
-            ?? throw new IOException($"The registry value \"{target.KeyPath}\\{name}\" no longer exists.");
+            ?? throw new FileNotFoundException($"The registry value \"{target.KeyPath}\\{name}\" no longer exists.");
 
         var id = Guid.NewGuid().ToString("N");
         var record = new Record(id, QuarantineKind.RegistryValue,

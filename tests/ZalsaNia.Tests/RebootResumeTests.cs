@@ -52,6 +52,18 @@ public sealed class RebootResumeTests : IDisposable
         Assert.Empty(await new JsonPendingUninstallStore(file).ListAsync());
     }
 
+    [Fact]
+    public async Task A_batch_records_each_program_that_needs_a_restart()
+    {
+        var file = Path.Combine(_dir, "pending-uninstall.json");
+        InstalledApplication Program(string id) => new(id, id, null, null, null, null, null, null, null);
+
+        await new RebootResumeService(new JsonPendingUninstallStore(file), new CountingScheduler(), new FixedClock())
+            .RecordAsync([Program("Foo"), Program("Bar")]);
+
+        Assert.Equal(["Foo", "Bar"], (await new JsonPendingUninstallStore(file).ListAsync()).Select(p => p.Application.Id));
+    }
+
     private sealed class CountingScheduler : IResumeScheduler
     {
         public int Calls { get; private set; }

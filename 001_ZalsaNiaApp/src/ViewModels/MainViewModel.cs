@@ -790,7 +790,7 @@ public sealed partial class MainViewModel : ObservableObject
             result = await uninstallProgress.RunAsync(
                 $"{apps.Count} programs",
                 forced: true,
-                () => batchForcedCoordinator.RunAsync(apps));
+                () => Task.Run(() => batchForcedCoordinator.RunAsync(apps)));
         }
 
         dialogs.ShowForceBatchResult(result);

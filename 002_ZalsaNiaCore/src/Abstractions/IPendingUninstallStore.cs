@@ -20,8 +20,8 @@ namespace ZalsaNia.Core.Abstractions;
 /// </remarks>
 public interface IPendingUninstallStore
 {
-    /// <summary>Replaces whatever is pending with a single entry.</summary>
-    /// <remarks>One entry at a time matches the product: the user uninstalls one application and then walks away.</remarks>
+    /// <summary>Adds an entry to what is pending; an earlier entry for the same application is replaced.</summary>
+    /// <remarks>A batch records each of its applications that needs a restart, so all of them resume.</remarks>
     Task SaveAsync(PendingUninstall pending, CancellationToken ct = default);
 
     /// <summary>Lists what is pending, ordered by when it was recorded. Empty when nothing is.</summary>

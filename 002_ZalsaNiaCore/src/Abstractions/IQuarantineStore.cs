@@ -4,7 +4,8 @@ namespace ZalsaNia.Core.Abstractions;
 public interface IQuarantineStore
 {
     /// <summary>
-    /// The returned token is the only handle for a later restore or delete.
+    /// The returned token is the only handle for a later restore or delete. A target that no
+    /// longer exists throws <see cref="FileNotFoundException"/>: there is nothing to quarantine.
     /// </summary>
     Task<QuarantineToken> QuarantineAsync(RemovalAction action, CancellationToken ct = default);
     Task RestoreAsync(QuarantineToken token, CancellationToken ct = default);

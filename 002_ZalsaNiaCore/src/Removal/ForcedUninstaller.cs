@@ -57,10 +57,16 @@ public sealed class ForcedUninstaller
 
         // Leftover and service actions are appended after the registry entries, and the guard is
         // applied once over the combined list.
-        actions.AddRange(leftoverScanner.Scan(application).Actions);
+        // The scanner's Uninstall\{0} patterns find the application's own key again at Low: each
+        // value is offered once, at the grade given above.
+        var held = actions.Select(a => ValueKey(((RegistryRemoval)a).Target)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        actions.AddRange(leftoverScanner.Scan(application).Actions.Where(a => a is not RegistryRemoval r || !held.Contains(ValueKey(r.Target))));
         actions.AddRange(serviceScanner.Scan(application));
 
         // The plan is named after the application Id, while the deep clean uses a fixed plan name.
         return guard.Apply(new RemovalPlan(application.Id, actions.ToImmutable()));
     }
+
+    /// <summary>Registry paths and value names compare case-insensitively, as Windows does.</summary>
+    private static string ValueKey(RegistryEntry entry) => $"{entry.Hive}|{entry.KeyPath}|{entry.ValueName}";
 }

@@ -110,8 +110,9 @@ public sealed partial class LeftoverScanner
         if (!string.IsNullOrEmpty(installDir) && IsSpecificEnough(installDir) && fileSystem.Exists(installDir))
         {
             // Recording the install folder first keeps later name-based passes from adding it
-            // again at Low confidence.
-            seenPaths.Add(installDir);
+            // again at Low confidence; they spell it without the trailing separator that some
+            // installers write.
+            seenPaths.Add(installDir.TrimEnd('\\', '/'));
             actions.Add(new FileRemoval(new FileSystemEntry(installDir, IsDirectory: true, SizeBytes: 0), Confidence.High,
                 "Located under the application's own install location."));
         }

@@ -75,6 +75,8 @@ public sealed class UninstallOrchestrator
         // record rollback has of what to undo, so an item is added only after QuarantineAsync
         // returns.
         var quarantined = new List<(RemovalAction Action, QuarantineToken Token)>();
+        // Targets already gone from the machine: nothing to move, so they are skipped, not failures.
+        var gone = new List<RemovalAction>();
 
         try
         {
@@ -89,15 +91,22 @@ public sealed class UninstallOrchestrator
                 if (InsideMovedFolder(action, quarantined))
                     continue;
 
-                var token = await store.QuarantineAsync(action, ct).ConfigureAwait(false);
-                quarantined.Add((action, token));
+                try
+                {
+                    var token = await store.QuarantineAsync(action, ct).ConfigureAwait(false);
+                    quarantined.Add((action, token));
+                }
+                catch (FileNotFoundException)
+                {
+                    gone.Add(action);
+                }
             }
 
             return new UninstallReport(
                 applicationId,
                 Succeeded: true,
-                Removed: toRemove,
-                Skipped: skipped,
+                Removed: toRemove.RemoveRange(gone),
+                Skipped: skipped.AddRange(gone),
                 FailureReason: null,
                 ranAt)
             {
