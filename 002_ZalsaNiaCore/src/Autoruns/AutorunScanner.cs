@@ -68,15 +68,16 @@ public sealed class AutorunScanner
         // Blank folder paths are skipped rather than handed to the file-system reader.
         foreach (var folder in _options.StartupFolders.Where(f => !string.IsNullOrWhiteSpace(f.Path)))
         {
-            foreach (var file in _fileSystem.Enumerate(folder.Path))
+            foreach (var file in _fileSystem.EnumerateChildren(folder.Path))
             {
-                // Only files are autoruns; subfolders of a Startup folder are not listed.
-                if (file.IsDirectory)
+                var name = Path.GetFileName(file.FullPath);
+                // Only the folder's own files are autoruns: Windows starts nothing in its subfolders,
+                // and the hidden desktop.ini it keeps there is no program.
+                if (file.IsDirectory || name.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
 
-                var name = Path.GetFileName(file.FullPath);
                 // Startup-folder approvals are keyed by file name alone, so the folder's own hive
                 // decides which StartupApproved list it is checked against.
                 var approval = new StartupApprovalRef(folder.ApprovalHive, StartupFolderApprovedKey, name);
