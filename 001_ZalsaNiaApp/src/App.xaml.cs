@@ -190,7 +190,7 @@ public partial class App : Application
         var quarantineScreen = new QuarantineViewModel(quarantine, new MessageBoxQuarantineDialogs(), progress, settings);
         var traced = new TracedProgramsViewModel(snapshots, new TraceUninstaller(snapshots, orchestrator, guard),
             new MessageBoxTracedProgramDialogs(), new TraceSerializer(), new TraceFileService(), new TraceArchiveDialogs(),
-            progress, inventory, icons);
+            progress, _monitor, inventory, icons);
         var startup = new StartupViewModel(
             new AutorunViewModel(autorunScanner, new WindowsStartupApprovalController(), toasts, icons),
             new StartupItemsViewModel(

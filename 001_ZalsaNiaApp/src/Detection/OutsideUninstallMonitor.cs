@@ -98,6 +98,14 @@ public sealed class OutsideUninstallMonitor : IOutsideUninstallMonitor, IDisposa
                 return;
             }
 
+            // Watching turned off in Settings takes effect at once: the change is taken in, not
+            // reported.
+            if (!_settings.WatchOutsideUninstalls)
+            {
+                _detector.Prime();
+                return;
+            }
+
             var found = await _detector.ReconcileAsync().ConfigureAwait(false);
             Log.Information("Uninstall keys changed — reconcile found {Count} outside removal(s)", found.Count);
             foreach (var d in found)

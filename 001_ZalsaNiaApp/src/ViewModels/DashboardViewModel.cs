@@ -91,6 +91,9 @@ public sealed partial class DashboardViewModel : ObservableObject
             // Raised explicitly as well, since Load may refresh items without the collection event
             // reaching this handler.
             OnPropertyChanged(nameof(MonitoredCount));
+            // The quarantine list otherwise loads only on its own screen; the count, the rail's
+            // badge and the Quarantine factor read it.
+            await _quarantine.LoadCommand.ExecuteAsync(null);
             BuildReclaim(junkBytes, cacheBytes);
             BuildHealth(junkBytes + cacheBytes, startup);
             LoadDisks();

@@ -20,6 +20,7 @@ public sealed partial class TracedProgramsViewModel : ObservableObject
     private readonly ITraceFileService _fileService;
     private readonly ITraceArchiveDialogs _archiveDialogs;
     private readonly IQuarantineProgress _quarantineProgress;
+    private readonly IOutsideUninstallMonitor _outsideUninstallMonitor;
     private readonly ApplicationInventory? _inventory;
     private readonly IAppIconLoader? _iconLoader;
 
@@ -31,6 +32,7 @@ public sealed partial class TracedProgramsViewModel : ObservableObject
         ITraceFileService fileService,
         ITraceArchiveDialogs archiveDialogs,
         IQuarantineProgress quarantineProgress,
+        IOutsideUninstallMonitor outsideUninstallMonitor,
         ApplicationInventory? inventory = null,
         IAppIconLoader? iconLoader = null)
     {
@@ -41,6 +43,7 @@ public sealed partial class TracedProgramsViewModel : ObservableObject
         _fileService = fileService;
         _archiveDialogs = archiveDialogs;
         _quarantineProgress = quarantineProgress;
+        _outsideUninstallMonitor = outsideUninstallMonitor;
         _inventory = inventory;
         _iconLoader = iconLoader;
         Items = [];
@@ -170,10 +173,15 @@ public sealed partial class TracedProgramsViewModel : ObservableObject
         // Only auto-removable actions count toward the determinate "n of m" quarantine progress.
         var autoCount = plan.Actions.Count(a => a.IsAutoRemovable);
         // The progress total counts only auto-removable actions, while QuarantineAsync receives
-        // the whole plan.
-        var report = await _quarantineProgress.RunAsync(
-                autoCount,
-                () => _uninstaller.QuarantineAsync(plan)).ConfigureAwait(true);
+        // the whole plan. The monitor is paused, as for every removal, so the program's own
+        // removal is not reported as one made outside ZalsaNia.
+        UninstallReport report;
+        using (_outsideUninstallMonitor.Pause())
+        {
+            report = await _quarantineProgress.RunAsync(
+                    autoCount,
+                    () => _uninstaller.QuarantineAsync(plan)).ConfigureAwait(true);
+        }
         // The profile is deleted only when quarantine succeeded, so a failed or partial run can be
         // retried from the same trace.
         if (report.Succeeded)
