@@ -39,7 +39,8 @@ internal sealed class MessageBoxDeepCleanDialogs : IDeepCleanDialogs
     {
         if (report.Succeeded)
         {
-            int done = report.Removed.Length;
+            // Counted as the list shows orphans: the values of one key make one.
+            int done = LeftoverReviewViewModel.Rows(report.Removed).Count;
             // An empty run shows no number in the ring and "Removed" as the heading, so the ring
             // never displays a bare "0". Example: done = 1 gives "1" and "orphan quarantined".
             ShowRing(done > 0 ? done.ToString() : string.Empty, done > 0 ? $"orphan{(done == 1 ? "" : "s")} quarantined" : "Removed",

@@ -20,4 +20,8 @@ internal sealed class MessageBoxRecycleBinDialogs : IRecycleBinDialogs
             danger: true);
         return Task.FromResult(confirm);
     }
+
+    public void ShowEmptyFailed() =>
+        MessageDialog.Inform("Recycle Bin not emptied",
+            "Windows could not empty the Recycle Bin, so its items may still be there. The list shows what it holds now.");
 }

@@ -54,11 +54,13 @@ public sealed partial class DeepCleanViewModel : ObservableObject
             return;
 
         var safe = plan.AutoRemovable.ToList();
-        if (safe.Count == 0 || !await _dialogs.ConfirmAutoCleanAsync(safe.Count, SizeOf(safe)).ConfigureAwait(true))
+        // Orphans are counted as the list shows them: a key's values make one row.
+        var orphans = LeftoverReviewViewModel.Rows(safe).Count;
+        if (safe.Count == 0 || !await _dialogs.ConfirmAutoCleanAsync(orphans, SizeOf(safe)).ConfigureAwait(true))
             return;
 
         // ExecuteAsync removes only the auto-removable tier and reports the rest as skipped.
-        await QuarantineAsync(safe.Count, () => _orchestrator.ExecuteAsync(plan));
+        await QuarantineAsync(orphans, () => _orchestrator.ExecuteAsync(plan));
     }
 
     /// <summary>Moves the ticked rows to the quarantine once the removal review approves them.</summary>
@@ -66,11 +68,12 @@ public sealed partial class DeepCleanViewModel : ObservableObject
     private async Task CleanAsync()
     {
         // Copied before the dialog, so what gets removed is exactly what was reviewed.
-        var selected = Items.Where(i => i.IsSelected && i.CanSelect).SelectMany(i => i.Actions).ToList();
+        var rows = Items.Where(i => i.IsSelected && i.CanSelect).ToList();
+        var selected = rows.SelectMany(i => i.Actions).ToList();
         if (selected.Count == 0 || !await _dialogs.ConfirmReviewAsync(selected).ConfigureAwait(true))
             return;
 
-        await QuarantineAsync(selected.Count,
+        await QuarantineAsync(rows.Count,
             () => _orchestrator.ExecuteApprovedAsync(new RemovalPlan(DeepCleanScanner.PlanId, [.. selected])));
     }
 

@@ -7,4 +7,7 @@ public interface IRecycleBinDialogs
 {
     /// <summary>True → go on.</summary>
     Task<bool> ConfirmEmptyAsync(long bytes);
+
+    /// <summary>Says that Windows did not empty the bin.</summary>
+    void ShowEmptyFailed();
 }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -105,17 +106,24 @@ public sealed partial class RecycleBinViewModel : ObservableObject
         if (count == 0 || !await _dialogs.ConfirmEmptyAsync(_sizeBytes))
             return;
 
-        // The size is captured now because the rescan below resets it; the progress reports this
-        // amount only when emptying succeeds, otherwise 0.
+        // The size is captured now because the rescan below resets it.
         var freed = _sizeBytes;
 
-        await _emptyProgress.RunAsync(
-            new EmptyProgressCopy(
-                Title: "Emptying the Recycle Bin…",
-                Subtitle: $"Permanently deleting {count} item{(count == 1 ? "" : "s")} — this can't be undone.",
-                CompletionDetail: $"{count} item{(count == 1 ? "" : "s")} deleted for good. The Recycle Bin is now empty."),
-            count,
-            async () => await _recycleBin.EmptyRecycleBinAsync() ? freed : 0);
+        try
+        {
+            // A failed empty throws, so the progress closes without its finished screen.
+            await _emptyProgress.RunAsync(
+                new EmptyProgressCopy(
+                    Title: "Emptying the Recycle Bin…",
+                    Subtitle: $"Permanently deleting {count} item{(count == 1 ? "" : "s")} — this can't be undone.",
+                    CompletionDetail: $"{count} item{(count == 1 ? "" : "s")} deleted for good. The Recycle Bin is now empty."),
+                count,
+                async () => await _recycleBin.EmptyRecycleBinAsync() ? freed : throw new IOException("Windows could not empty the Recycle Bin."));
+        }
+        catch (IOException)
+        {
+            _dialogs.ShowEmptyFailed();
+        }
 
         // Rescans even after a failed empty so the list and size match what is actually on disk.
         await ScanAsync();
