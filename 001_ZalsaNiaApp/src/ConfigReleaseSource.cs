@@ -14,12 +14,14 @@ public sealed class ConfigReleaseSource : IReleaseSource
     public ConfigReleaseSource(IConfigService config) => _config = config;
 
     /// <summary>Null when the config names no parseable version or no download address.</summary>
-    public Task<ReleaseInfo?> GetLatestAsync(CancellationToken ct = default)
+    public async Task<ReleaseInfo?> GetLatestAsync(CancellationToken ct = default)
     {
+        // Refreshed first: a program that lives in the tray for days would otherwise answer from
+        // the config it fetched at logon.
+        await _config.RefreshAsync(ct).ConfigureAwait(false);
         var update = _config.Current.Update;
-        var release = Version.TryParse(update.LatestVersion, out var version) && !string.IsNullOrWhiteSpace(update.DownloadUrl)
+        return Version.TryParse(update.LatestVersion, out var version) && !string.IsNullOrWhiteSpace(update.DownloadUrl)
             ? new ReleaseInfo(version, update.DownloadUrl)
             : null;
-        return Task.FromResult(release);
     }
 }

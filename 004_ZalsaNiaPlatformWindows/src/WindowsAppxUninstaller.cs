@@ -3,7 +3,8 @@ using ZalsaNia.Core.Appx;
 namespace ZalsaNia.Platform.Windows;
 
 /// <summary>Removes a package for the current user via <c>PackageManager.RemovePackageAsync</c>. A
-/// cancelled removal throws <see cref="OperationCanceledException"/>; any other failure folds in as
+/// package not installed for the user is <see cref="AppxRemovalOutcome.NotFound"/>; a cancelled
+/// removal throws <see cref="OperationCanceledException"/>; any other failure folds in as
 /// <see cref="AppxRemovalOutcome.Failed"/>.</summary>
 public sealed class WindowsAppxUninstaller : IAppxUninstaller
 {
@@ -13,9 +14,17 @@ public sealed class WindowsAppxUninstaller : IAppxUninstaller
 
         try
         {
+            var manager = new global::Windows.Management.Deployment.PackageManager();
+            // Already removed, for example from the other list: there is nothing left to remove.
+            // An empty user SID means the current user.
+            if (manager.FindPackageForUser(string.Empty, fullName) is null)
+            {
+                return new AppxRemovalResult(AppxRemovalOutcome.NotFound, null);
+            }
+
             // Cancelling the token cancels the WinRT operation through AsTask. That surfaces as
             // OperationCanceledException, which is rethrown below.
-            var deployment = await new global::Windows.Management.Deployment.PackageManager()
+            var deployment = await manager
                                    .RemovePackageAsync(fullName)
                                    .AsTask(ct)
                                    .ConfigureAwait(false);

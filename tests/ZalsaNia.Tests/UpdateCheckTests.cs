@@ -8,7 +8,7 @@ namespace ZalsaNia.Tests;
 
 /// <summary>
 /// The update check as the program joins it: UpdateService over UpdateChecker over the release the
-/// current config's Update section names.
+/// Update section of the config, refreshed for the check, names.
 /// </summary>
 public sealed class UpdateCheckTests
 {
@@ -18,7 +18,7 @@ public sealed class UpdateCheckTests
     [InlineData(null, "check failed")]
     public async Task The_config_release_decides_between_offering_the_update_and_saying_so(string? latestVersion, string expected)
     {
-        var config = new FixedConfig(new AppConfig
+        var config = new RefreshingConfig(new AppConfig
         {
             Update = new ConfigUpdate
             {
@@ -37,13 +37,18 @@ public sealed class UpdateCheckTests
         Assert.Equal(expected, string.Join("; ", log));
     }
 
-    private sealed class FixedConfig(AppConfig current) : IConfigService
+    /// <summary>Holds the config of the start, which names no release, until a refresh brings the newer one.</summary>
+    private sealed class RefreshingConfig(AppConfig fetched) : IConfigService
     {
-        public AppConfig Current { get; } = current;
+        public AppConfig Current { get; private set; } = new();
 
         public event EventHandler? Changed { add { } remove { } }
 
-        public Task RefreshAsync(CancellationToken ct = default) => Task.CompletedTask;
+        public Task RefreshAsync(CancellationToken ct = default)
+        {
+            Current = fetched;
+            return Task.CompletedTask;
+        }
     }
 
     private sealed class RecordingInstaller(List<string> log) : IUpdateInstaller

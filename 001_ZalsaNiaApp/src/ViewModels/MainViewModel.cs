@@ -41,7 +41,6 @@ public sealed partial class MainViewModel : ObservableObject
     private readonly IUpdateService updateService;
     private readonly ZalsaNia.App.Telemetry.IUninstallTelemetry telemetry;
     private readonly IOutsideUninstallMonitor outsideUninstallMonitor;
-    private bool _windowsAppsLoaded;
     private bool _extensionsLoaded;
 
     [ObservableProperty]
@@ -183,11 +182,10 @@ public sealed partial class MainViewModel : ObservableObject
     private async Task SelectWindowsAppsTab()
     {
         ProgramsTab = ProgramsTab.WindowsApps;
-        // The flag is set before the await, so a second click while loading does not start another
-        // load.
-        if (!_windowsAppsLoaded)
+        // Reloaded on each visit, so a Store app removed from the All list is gone here too; a
+        // second click while loading does not start another load.
+        if (!WindowsApps.LoadCommand.IsRunning)
         {
-            _windowsAppsLoaded = true;
             await WindowsApps.LoadCommand.ExecuteAsync(null);
         }
     }

@@ -82,6 +82,12 @@ public sealed partial class ShellViewModel : ObservableObject
         // Set the field rather than the property, so no change notification is raised during
         // construction.
         _isLight = theme.Current == AppTheme.Light;
+        // Settings' Dark/Light switch changes the theme too; the top bar's toggle follows it.
+        settings.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(SettingsViewModel.IsDark))
+                IsLight = theme.Current == AppTheme.Light;
+        };
 
         _programsNav = new ShellNavItem("programs", "Programs", Icons.Programs);
         _quarantineNav = new ShellNavItem("quarantine", "Quarantine", Icons.Quarantine);
@@ -296,6 +302,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // service actually applied.
         var newTheme = _theme.Toggle();
         IsLight = newTheme == AppTheme.Light;
+        _settings.IsDark = newTheme == AppTheme.Dark;
         _toasts.Show((IsLight ? "Light" : "Dark") + " theme", "Appearance updated", ToastKind.Success);
     }
 
