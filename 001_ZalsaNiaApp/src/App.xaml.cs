@@ -201,7 +201,7 @@ public partial class App : Application
             new JunkViewModel(junkScanner, new JunkCleaner(recycleBin), new MessageBoxJunkDialogs(), progress),
             new DevToolCacheViewModel(devToolScanner, new DevToolCacheCleaner(recycleBin), new MessageBoxDevToolDialogs(), progress),
             new ProjectArtifactsViewModel(
-                new WorkspaceArtifactScanner(fileSystem, new ProjectRootListFile(Path.Combine(dataDir, "project-roots.txt")),
+                new WorkspaceArtifactScanner(fileSystem, new ProjectRootListFile(Path.Combine(dataDir, "project-roots.txt"), WindowsLocations.ProjectFolders),
                     WindowsLocations.Workspaces),
                 new ProjectArtifactCleaner(recycleBin), new MessageBoxProjectArtifactsDialogs(), progress),
             new RecycleBinViewModel(recycleBin, new MessageBoxRecycleBinDialogs(), progress));

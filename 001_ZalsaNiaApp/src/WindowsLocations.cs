@@ -197,6 +197,16 @@ internal static class WindowsLocations
         "{446900e4-71c2-419f-a6a7-df9c091e268b}", // Bitwarden (Firefox)
     ]);
 
+    /// <summary>The folders development tools create for projects by default; project-roots.txt adds others.</summary>
+    public static ImmutableArray<string> ProjectFolders { get; } =
+    [
+        Path.Combine(UserProfile, "source", "repos"),
+        Path.Combine(UserProfile, "IdeaProjects"),
+        Path.Combine(UserProfile, "RiderProjects"),
+        Path.Combine(UserProfile, "PycharmProjects"),
+        Path.Combine(UserProfile, "AndroidStudioProjects"),
+    ];
+
     public static WorkspaceScanOptions Workspaces { get; } = new(
         ["node_modules", "bin", "obj", "target", "build", "dist", "__pycache__"]);
 

@@ -25,8 +25,10 @@ public sealed class ProjectArtifactsTests : IDisposable
         File.WriteAllBytes(Path.Combine(Folder("app", "src", "Tool"), "Program.cs"), new byte[5]);
         // Artifact names match regardless of case; the Kind keeps the folder's own spelling.
         File.WriteAllBytes(Path.Combine(Folder("app", "Bin"), "old.exe"), new byte[7]);
+        // web stands for a tool's default project folder, app is listed in project-roots.txt.
+        File.WriteAllText(Path.Combine(_temp, "project-roots.txt"), app + Environment.NewLine);
 
-        var found = Scanner(web, app).Scan();
+        var found = Scanner(web).Scan();
 
         Assert.Equal(
             new[]
@@ -73,15 +75,10 @@ public sealed class ProjectArtifactsTests : IDisposable
     }
 
     private WorkspaceArtifactScanner Scanner(params string[] roots) =>
-        new(new WindowsFileSystemReader(), new FixedRoots(roots), Options);
+        new(new WindowsFileSystemReader(), new ProjectRootListFile(Path.Combine(_temp, "project-roots.txt"), roots), Options);
 
     private string Folder(params string[] parts) =>
         Directory.CreateDirectory(Path.Combine([_temp, .. parts])).FullName;
-
-    private sealed class FixedRoots(string[] roots) : IProjectRootSource
-    {
-        public IReadOnlyList<string> DiscoverRoots() => roots;
-    }
 
     /// <summary>Takes every path it is asked to but one, as the real bin skips what it cannot move.</summary>
     private sealed class RecycleBinKeepingOneBack(string keptBack) : IRecycleBin
