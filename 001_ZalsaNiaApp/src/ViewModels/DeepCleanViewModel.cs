@@ -54,8 +54,8 @@ public sealed partial class DeepCleanViewModel : ObservableObject
             return;
 
         var safe = plan.AutoRemovable.ToList();
-        // Orphans are counted as the list shows them: a key's values make one row.
-        var orphans = LeftoverReviewViewModel.Rows(safe).Count;
+        // Orphans are counted as the list just built shows them: a key's values make one row.
+        var orphans = Items.Count(i => i.IsAutoRemovable);
         if (safe.Count == 0 || !await _dialogs.ConfirmAutoCleanAsync(orphans, SizeOf(safe)).ConfigureAwait(true))
             return;
 
