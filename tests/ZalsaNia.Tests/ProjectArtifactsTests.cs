@@ -54,6 +54,18 @@ public sealed class ProjectArtifactsTests : IDisposable
     }
 
     [Fact]
+    public void Scan_FindsAnArtifactOnceWhenAListedProjectLiesInsideADefaultRoot()
+    {
+        var repos = Folder("source", "repos");
+        File.WriteAllBytes(Path.Combine(Folder("source", "repos", "Tool", "bin"), "Tool.dll"), new byte[500]);
+        File.WriteAllText(Path.Combine(_temp, "project-roots.txt"), Path.Combine(repos, "Tool") + Environment.NewLine);
+
+        var found = Scanner(repos).Scan();
+
+        Assert.Equal([new ProjectArtifact(repos, "bin", Path.Combine(repos, "Tool", "bin"), 500)], found);
+    }
+
+    [Fact]
     public void Scan_SkipsRootsThatAreMissingOrBlank()
     {
         Assert.Empty(Scanner(Path.Combine(_temp, "deleted-project"), " ").Scan());

@@ -22,11 +22,15 @@ public sealed class WorkspaceArtifactScanner
         _options = options;
     }
 
-    /// <summary>Every artifact folder under the existing roots, sized by the files inside it.</summary>
+    /// <summary>
+    /// Every artifact folder under the existing roots, sized by the files inside it. A folder that several
+    /// roots hold (a listed project inside a default project folder) is found once, under the first root.
+    /// </summary>
     public IReadOnlyList<ProjectArtifact> Scan()
     {
         var names = new HashSet<string>(_options.ArtifactNames, StringComparer.OrdinalIgnoreCase);
         var artifacts = new List<ProjectArtifact>();
+        var found = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (string root in _roots.DiscoverRoots().Where(r => !string.IsNullOrWhiteSpace(r)))
         {
@@ -47,7 +51,8 @@ public sealed class WorkspaceArtifactScanner
                     sizes[artifact] = sizes.GetValueOrDefault(artifact) + entry.SizeBytes;
             }
 
-            artifacts.AddRange(sizes.Select(a => new ProjectArtifact(root, Path.GetFileName(a.Key), a.Key, a.Value)));
+            artifacts.AddRange(sizes.Where(a => found.Add(a.Key))
+                .Select(a => new ProjectArtifact(root, Path.GetFileName(a.Key), a.Key, a.Value)));
         }
 
         return artifacts;
