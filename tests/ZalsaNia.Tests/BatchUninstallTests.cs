@@ -1,5 +1,6 @@
 using Xunit;
 using ZalsaNia.Core;
+using ZalsaNia.Core.Abstractions;
 using ZalsaNia.Core.Applications;
 using ZalsaNia.Core.Removal;
 using ZalsaNia.Platform.Windows;
@@ -57,8 +58,46 @@ public sealed class BatchUninstallTests : IDisposable
             _quarantine.Quarantined.Select(a => a is FileRemoval f ? f.Target.FullPath : ((RegistryRemoval)a).Target.KeyPath));
     }
 
-    private LeftoverScanner Scanner() =>
-        new(new WindowsFileSystemReader(), _registry, new LeftoverScanOptions([Path.Combine(_dir, "AppData")]));
+    [Fact]
+    public async Task A_program_that_fails_is_recorded_as_failed_and_the_batch_goes_on()
+    {
+        Install("FooEditor", "Foo Editor");
+        string bar = Install("BarViewer", "Bar Viewer");
+        var inventory = new ApplicationInventory(_registry);
+        var coordinator = new UninstallCoordinator(new WindowsRestorePointService(() => false),
+            new FakeNativeUninstaller(_registry) { LeavesFolder = true }, inventory, Scanner(new DeniedRegistry(_registry, "Foo")),
+            Guard(), new FixedClock(), new InstantDelay());
+        var batch = new BatchUninstallCoordinator(coordinator, new UninstallOrchestrator(_quarantine, new FixedClock()));
+
+        var result = await batch.RunAsync(inventory.Enumerate());
+
+        Assert.Equal([UninstallFlowStatus.UninstallerFailed, UninstallFlowStatus.Removed], result.Items.Select(i => i.Status));
+        Assert.Equal(bar, Assert.IsType<FileRemoval>(Assert.Single(_quarantine.Quarantined)).Target.FullPath);
+    }
+
+    [Fact]
+    public async Task Forced_a_program_that_fails_is_recorded_as_failed_and_the_batch_goes_on()
+    {
+        Install("FooEditor", "Foo Editor");
+        Install("BarViewer", "Bar Viewer");
+        var forced = new ForcedUninstaller(new DeniedRegistry(_registry, "Foo"), Scanner(), Guard(), new OwnedServiceScanner(_registry, []));
+        var batch = new BatchForcedUninstallCoordinator(forced, new UninstallOrchestrator(_quarantine, new FixedClock()));
+
+        var result = await batch.RunAsync(new ApplicationInventory(_registry).Enumerate());
+
+        Assert.Equal([false, true], result.Items.Select(i => i.Succeeded));
+        Assert.Equal(3, result.TotalQuarantined);
+    }
+
+    /// <summary>Refuses to read any key whose path names <paramref name="denied"/>, as a key closed to the user does.</summary>
+    private sealed class DeniedRegistry(MemoryRegistry inner, string denied) : IRegistryReader
+    {
+        public IEnumerable<RegistryEntry> Enumerate(RegistryHive hive, string keyPath) =>
+            keyPath.Contains(denied) ? throw new UnauthorizedAccessException(keyPath) : inner.Enumerate(hive, keyPath);
+    }
+
+    private LeftoverScanner Scanner(IRegistryReader? registry = null) =>
+        new(new WindowsFileSystemReader(), registry ?? _registry, new LeftoverScanOptions([Path.Combine(_dir, "AppData")]));
 
     private SharedComponentGuard Guard() => new([new SharedDllsSource(_registry), new MsiComponentSource(_registry)]);
 

@@ -43,7 +43,7 @@ public sealed class BatchForcedUninstallCoordinator
             try
             {
                 // A throw from building the plan, releasing locks or executing, other than
-                // cancellation, is not caught here and ends the whole batch.
+                // cancellation, records the application as failed and the batch goes on.
                 var plan = _forcedUninstaller.BuildPlan(application);
                 if (_lockReleaser is not null)
                 {
@@ -59,6 +59,10 @@ public sealed class BatchForcedUninstallCoordinator
             catch (OperationCanceledException)
             {
                 break;
+            }
+            catch (Exception)
+            {
+                items.Add(new BatchForcedUninstallItem(application, Succeeded: false, QuarantinedCount: 0));
             }
         }
 

@@ -43,11 +43,12 @@ public sealed class BatchUninstallCoordinator
             }
 
             BatchUninstallItem item;
+            UninstallFlowResult? flow = null;
             try
             {
                 // The flow runs the uninstaller and discovers leftovers; its status is kept even
                 // if leftover removal removes nothing.
-                var flow = await _coordinator.RunAsync(application, ct).ConfigureAwait(false);
+                flow = await _coordinator.RunAsync(application, ct).ConfigureAwait(false);
                 if (_lockReleaser is not null)
                 {
                     // Leftovers are unlocked first so the orchestrator's removals are not blocked
@@ -61,9 +62,14 @@ public sealed class BatchUninstallCoordinator
             }
             catch (OperationCanceledException)
             {
-                // Cancellation ends the batch without recording the in-progress application; other
-                // exceptions propagate and discard all results.
+                // Cancellation ends the batch without recording the in-progress application.
                 break;
+            }
+            catch (Exception)
+            {
+                // Any other failure is recorded and the batch goes on: a throw from the uninstaller
+                // run counts as UninstallerFailed, one from leftover removal keeps the flow's status.
+                item = new BatchUninstallItem(application, flow?.Status ?? UninstallFlowStatus.UninstallerFailed, 0);
             }
 
             items.Add(item);
