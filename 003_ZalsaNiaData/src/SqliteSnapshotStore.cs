@@ -10,7 +10,7 @@ namespace ZalsaNia.Data;
 /// SQLite-backed <see cref="ISnapshotStore"/>. Stores snapshot metadata in the
 /// <c>Snapshots</c> table with child rows in <c>RegistryEntries</c> and
 /// <c>FileSystemEntries</c>. Accepts a connection string so tests can supply
-/// a temporary database file. Not thread-shared: each method opens a
+/// a temporary database file or an in-memory database. Not thread-shared: each method opens a
 /// fresh connection.
 /// </summary>
 public sealed class SqliteSnapshotStore : ISnapshotStore
@@ -48,10 +48,11 @@ public sealed class SqliteSnapshotStore : ISnapshotStore
 
 	private readonly string _connectionString;
 	private int _schemaReady; // 0 = not checked, 1 = ensured
+	private readonly SqliteConnection? _keepAlive;
 
 	/// <param name="connectionString">
-	/// SQLite connection string naming a database file. Each call opens its own connection, so a plain
-	/// <c>:memory:</c> database would be empty again on the next call; tests use a temporary file.
+	/// SQLite connection string naming a database file, or <c>"Data Source=:memory:"</c>, which this store
+	/// turns into one shared in-memory database kept open for its lifetime.
 	/// </param>
 	public SqliteSnapshotStore(string connectionString)
 	{
@@ -60,6 +61,20 @@ public sealed class SqliteSnapshotStore : ISnapshotStore
 		ArgumentException.ThrowIfNullOrWhiteSpace(connectionString);
 		_connectionString = connectionString;
 		SqliteProvider.Ensure();
+
+		var builder = new SqliteConnectionStringBuilder(connectionString);
+		if (builder.DataSource == ":memory:" || builder.Mode == SqliteOpenMode.Memory)
+		{
+			// Each call opens its own connection, and a private in-memory database starts empty on
+			// every open and is gone at the last close. The calls therefore share one named in-memory
+			// database, which a connection held open keeps alive.
+			if (builder.DataSource == ":memory:") builder.DataSource = $"snapshots-{Guid.NewGuid():N}";
+			builder.Mode = SqliteOpenMode.Memory;
+			builder.Cache = SqliteCacheMode.Shared;
+			_connectionString = builder.ToString();
+			_keepAlive = new SqliteConnection(_connectionString);
+			_keepAlive.Open();
+		}
 	}
 
 	private async Task<SqliteConnection> OpenAsync(CancellationToken ct)

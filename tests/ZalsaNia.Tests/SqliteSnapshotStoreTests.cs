@@ -49,4 +49,14 @@ public sealed class SqliteSnapshotStoreTests : IDisposable
         // A second store over the same file sees what the first left behind.
         Assert.Equal([afterId], (await new SqliteSnapshotStore($"Data Source={_path}").ListAsync()).Select(s => s.Id));
     }
+
+    [Fact]
+    public async Task InMemoryStore_KeepsWhatOneCallSavedForTheNext()
+    {
+        var store = new SqliteSnapshotStore("Data Source=:memory:");
+
+        var id = await store.SaveAsync(new SystemSnapshot(DateTimeOffset.UnixEpoch, [], []), "only");
+
+        Assert.Equal([id], (await store.ListAsync()).Select(s => s.Id));
+    }
 }
