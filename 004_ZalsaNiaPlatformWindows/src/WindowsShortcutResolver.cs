@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using ZalsaNia.Core.Abstractions;
 
 namespace ZalsaNia.Platform.Windows;
@@ -16,6 +17,8 @@ public sealed class WindowsShortcutResolver : IShortcutResolver
             return null;
         }
 
+        dynamic? shell = null;
+        dynamic? shortcut = null;
         try
         {
             var shellType = Type.GetTypeFromProgID("WScript.Shell");
@@ -26,9 +29,9 @@ public sealed class WindowsShortcutResolver : IShortcutResolver
 
             // Late-bound COM call through dynamic; any failure here, including a missing method,
             // ends in the catch and yields null.
-            dynamic? shell = Activator.CreateInstance(shellType);
+            shell = Activator.CreateInstance(shellType);
 
-            dynamic shortcut = shell!.CreateShortcut(shortcutPath);
+            shortcut = shell!.CreateShortcut(shortcutPath);
             string? target = shortcut.TargetPath;
             // Whitespace-only targets are reported as null, so callers see one result for "no
             // target".
@@ -37,6 +40,12 @@ public sealed class WindowsShortcutResolver : IShortcutResolver
         catch
         {
             return null;
+        }
+        finally
+        {
+            // Both COM objects are released here rather than left to finalization.
+            if (shortcut is not null) Marshal.ReleaseComObject((object)shortcut);
+            if (shell is not null) Marshal.ReleaseComObject((object)shell);
         }
     }
 }
