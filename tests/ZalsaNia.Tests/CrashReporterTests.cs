@@ -72,6 +72,7 @@ public class CrashReporterTests : IDisposable
     [Theory]
     [InlineData(HttpStatusCode.BadRequest, 0)]         // refused for good: dropped
     [InlineData(HttpStatusCode.ServiceUnavailable, 1)] // kept for the next launch
+    [InlineData(HttpStatusCode.TooManyRequests, 1)]    // rate-limited: kept too
     public async Task FlushAsync_KeepsAReportOnlyWhenTheServerMayTakeItLater(HttpStatusCode status, int left)
     {
         var spool = new CrashSpool(_spoolDir);

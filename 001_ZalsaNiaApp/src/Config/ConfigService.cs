@@ -63,11 +63,11 @@ public sealed class ConfigService : IConfigService
             if (fetched.Revision <= Current.Revision)
                 return;
             Current = fetched;
+            // The cache is written under the lock, so an older revision never overwrites a newer one.
+            _cache.Write(fetched);
         }
 
-        // The cache write and the event happen outside the lock, so handlers read Current without
-        // holding the gate.
-        _cache.Write(fetched);
+        // The event is raised outside the lock, so handlers read Current without holding the gate.
         Changed?.Invoke(this, EventArgs.Empty);
     }
 

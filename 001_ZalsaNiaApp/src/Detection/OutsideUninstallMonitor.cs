@@ -128,7 +128,9 @@ public sealed class OutsideUninstallMonitor : IOutsideUninstallMonitor, IDisposa
         }
         finally
         {
-            _reconcileGate.Release();
+            // Dispose at shutdown may have ended the gate while this reconcile ran.
+            try { _reconcileGate.Release(); }
+            catch (ObjectDisposedException) { }
         }
     }
 

@@ -58,7 +58,7 @@ public sealed class CrashReportUploader(HttpClient http, ITelemetryGate ctx, Cra
     }
 
     // True when the report should be deleted (2xx accepted, or a 4xx the
-    // server will never accept), false to keep it for a later retry.
+    // server will never accept), false to keep it for a later retry (408 and 429 pass).
     private async Task<bool> TryPostAsync(string json)
     {
         try
@@ -74,12 +74,12 @@ public sealed class CrashReportUploader(HttpClient http, ITelemetryGate ctx, Cra
             using var cts = new System.Threading.CancellationTokenSource(RequestTimeout);
             using var response = await _http.SendAsync(request, cts.Token).ConfigureAwait(false);
 
-            // Kept for a retry on a transport error, a timeout or a 5xx;
-            // dropped on success or any 4xx.
+            // Kept for a retry on a transport error, a timeout, a 408, a 429 or a 5xx;
+            // dropped on success or any other 4xx.
             if (response.IsSuccessStatusCode) return true;
             var code = (int)response.StatusCode;
             // Redirects (3xx) fall through here as false and are kept for retry.
-            return code >= 400 && code < 500;
+            return code >= 400 && code < 500 && code != 408 && code != 429;
         }
         catch
         {

@@ -2,12 +2,14 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using Serilog;
 
 namespace ZalsaNia.App.Telemetry;
 
 /// <summary>
-/// Telemetry sends only when a key is built into the assembly and no opt-out file exists; the
-/// install id is stored on disk.
+/// Telemetry sends only when a key is built into the assembly and the user has not opted out (the
+/// opt-out file, or this session's choice when the file could not be written); the install id is
+/// stored on disk.
 /// </summary>
 public sealed class TelemetryContext : ITelemetryGate, ITelemetrySettings
 {
@@ -16,6 +18,8 @@ public sealed class TelemetryContext : ITelemetryGate, ITelemetrySettings
     private readonly string _idPath;
     private readonly string _optOutPath;
     private string? _cachedId;
+    // An opt-out made in this session holds even when its file could not be written.
+    private bool _optedOutThisSession;
     private readonly object _idGate = new();
 
     public TelemetryContext(string dataDir)
@@ -38,7 +42,7 @@ public sealed class TelemetryContext : ITelemetryGate, ITelemetrySettings
         {
             try
             {
-                return File.Exists(_optOutPath);
+                return _optedOutThisSession || File.Exists(_optOutPath);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -54,6 +58,7 @@ public sealed class TelemetryContext : ITelemetryGate, ITelemetrySettings
         get => !OptedOut;
         set
         {
+            _optedOutThisSession = !value;
             try
             {
                 if (value)
@@ -71,6 +76,7 @@ public sealed class TelemetryContext : ITelemetryGate, ITelemetrySettings
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
+                Log.Warning(ex, "The telemetry choice could not be saved");
             }
         }
     }

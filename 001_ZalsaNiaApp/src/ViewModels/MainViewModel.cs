@@ -512,7 +512,8 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private async Task UninstallTargetAsync(InstalledAppViewModel? target)
     {
-        if (target is null || IsBusy)
+        // The row command and the hunt reach here without CanExecute, so CanRemove is checked here.
+        if (target is null || IsBusy || !target.CanRemove)
         {
             return;
         }

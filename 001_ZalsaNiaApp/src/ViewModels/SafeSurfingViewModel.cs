@@ -179,9 +179,9 @@ public sealed partial class SafeSurfingViewModel : ObservableObject
         }
         finally
         {
-            // CanRemove is not raised here because ScanAsync sets IsBusy again straight away and
-            // raises it in its own finally.
+            // CanRemove is raised here too: a move that throws skips the re-scan below.
             IsBusy = false;
+            OnPropertyChanged(nameof(CanRemove));
         }
 
         // Re-scan so the quarantined rows fall off the list rather than asking the user to.

@@ -126,7 +126,8 @@ public sealed partial class TracedProgramsViewModel : ObservableObject
                       .ToDictionary(g => g.Key, g => AppIconSource.For(g.First()), StringComparer.OrdinalIgnoreCase))
             .ConfigureAwait(true);
 
-        foreach (var item in Items)
+        // A copy is walked, since a reload may clear Items while an icon is loading.
+        foreach (var item in Items.ToList())
         {
             // Rows are matched to installed apps by Label alone; a row with no match, or a match
             // with no icon source, keeps its glyph.
