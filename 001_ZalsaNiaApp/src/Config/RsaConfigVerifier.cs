@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 namespace ZalsaNia.App.Config;
 
 /// <summary>
-/// RSA-SHA256 (PKCS#1 v1.5) verification against the embedded public key. (spec §4.5)
+/// RSA-SHA256 (PKCS#1 v1.5) verification against the embedded public key.
 /// </summary>
 public sealed class RsaConfigVerifier : IConfigVerifier
 {
