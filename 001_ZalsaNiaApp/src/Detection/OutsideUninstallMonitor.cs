@@ -138,7 +138,7 @@ public sealed class OutsideUninstallMonitor : IOutsideUninstallMonitor, IDisposa
     {
         // The handler is detached before the source is disposed.
         _events.Changed -= OnChanged;
-        ((IDisposable)_events).Dispose();
+        _events.Dispose();
         _reconcileGate.Dispose();
     }
 
