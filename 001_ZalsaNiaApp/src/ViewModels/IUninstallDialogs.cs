@@ -41,7 +41,7 @@ public interface IUninstallDialogs
 
     /// <summary>
     /// Shown when a trace arrives but nothing in the list belongs to the file the
-    /// user clicked. (spec § HP2 steps 3-4)
+    /// user clicked.
     /// </summary>
     void ShowHuntNoMatch(string executablePath);
 }
