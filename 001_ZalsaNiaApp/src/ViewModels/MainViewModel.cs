@@ -676,12 +676,12 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         // Record the apps whose removal finishes after a restart, so it can be resumed then.
-        List<InstalledApplication> completedApps = result.Items
+        List<InstalledApplication> rebootPendingApps = result.Items
             .Where(item => item.Status == UninstallFlowStatus.RebootRequired)
             .Select(item => item.Application)
             .ToList();
         // Called even when the list is empty.
-        await rebootResume.RecordAsync(completedApps);
+        await rebootResume.RecordAsync(rebootPendingApps);
 
         dialogs.ShowBatchResult(result);
         foreach (BatchUninstallItem item in result.Items)
