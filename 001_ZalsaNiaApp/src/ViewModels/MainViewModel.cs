@@ -353,20 +353,20 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // ConfigureAwait(true) brings each continuation back to the UI thread, which Apps
             // needs because it is bound to the grid and changed right after.
-            IReadOnlyList<InstalledApplication> fast = await Task.Run(inventory.Enumerate).ConfigureAwait(true);
+            IReadOnlyList<InstalledApplication> desktop = await Task.Run(inventory.Enumerate).ConfigureAwait(true);
             IReadOnlyList<AppxPackage> store = await Task.Run(ListStorePackages).ConfigureAwait(true);
 
             // Clear drops rows without unsubscribing them, so the handlers must come off first or
             // old rows stay referenced.
             DetachRows();
             Apps.Clear();
-            foreach (InstalledApplication model in fast)
+            foreach (InstalledApplication model in desktop)
             {
                 AddRow(new InstalledAppViewModel(model));
             }
 
             // Merge in Microsoft Store apps not already represented by a registry entry.
-            HashSet<string> known = fast.Select(a => a.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> known = desktop.Select(a => a.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (AppxPackage package in store)
             {
                 // A Store package is skipped when a registry entry's Id equals its full name or
