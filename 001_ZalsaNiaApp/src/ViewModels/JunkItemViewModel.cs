@@ -17,8 +17,7 @@ public sealed partial class JunkItemViewModel : ObservableObject, ICleanerRow
     {
         Item = item;
 
-        var kids = new List<JunkChildViewModel>();
-        kids.AddRange(item.Children.Select(c =>
+        Children = new List<JunkChildViewModel>(item.Children.Select(c =>
         {
             var vm = new JunkChildViewModel(c);
             // The parent listens to each child so its tri-state box and size total follow
@@ -26,7 +25,6 @@ public sealed partial class JunkItemViewModel : ObservableObject, ICleanerRow
             vm.PropertyChanged += OnChildChanged;
             return vm;
         }));
-        Children = new List<JunkChildViewModel>(kids);
     }
 
     public JunkItem Item { get; }
