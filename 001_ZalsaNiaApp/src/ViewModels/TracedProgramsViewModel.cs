@@ -52,7 +52,7 @@ public sealed partial class TracedProgramsViewModel : ObservableObject
     public ObservableCollection<TracedProgramViewModel> Items { get; }
 
     /// <summary>Distinct from <see cref="ErrorMessage"/> so the empty state can reassure "nothing's broken".</summary>
-    public bool IsEmpty => IsBusy is false && Items.Count == 0 && ErrorMessage is null;
+    public bool IsEmpty => !IsBusy && Items.Count == 0 && ErrorMessage is null;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsEmpty))]
     private bool _isBusy;
