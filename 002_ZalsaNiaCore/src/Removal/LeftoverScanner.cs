@@ -194,7 +194,7 @@ public sealed partial class LeftoverScanner
             // Trailing separators are trimmed so that IsUnderRoot can append its own separator.
             var normalizedInstallDir = !string.IsNullOrEmpty(installDir) && IsSpecificEnough(installDir)
                 ? installDir.TrimEnd('\\', '/')
-                : (string?)null;
+                : null;
             foreach (var shortcutRoot in options.ShortcutRoots.Where(r => !string.IsNullOrWhiteSpace(r)))
             {
                 foreach (var entry in fileSystem.Enumerate(shortcutRoot).Where(e => !e.IsDirectory && IsShortcut(e.FullPath)))
