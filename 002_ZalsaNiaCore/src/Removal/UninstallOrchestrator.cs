@@ -11,7 +11,7 @@ namespace ZalsaNia.Core.Removal;
 /// directly.
 ///
 /// Removal is QUARANTINE-FIRST, never destructive: every selected item is moved into a
-/// recoverable quarantine bin (uninstaller-deep-scan-plan.md). If any move fails part-way the
+/// recoverable quarantine bin. If any move fails part-way the
 /// run auto-ROLLS BACK - everything already quarantined is restored - and reports a clear
 /// per-item failure rather than half-removing an application.
 /// </summary>
