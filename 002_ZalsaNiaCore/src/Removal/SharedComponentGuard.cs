@@ -182,15 +182,13 @@ public sealed class SharedComponentGuard
 
         // Confidence is lowered instead of the action being dropped, which leaves the decision
         // visible to whoever approves the plan.
-        var rescored = file with
+        return file with
         {
             Confidence = Confidence.Shared,
             Reason = file.Target.IsDirectory
                 ? "Contains a component referenced by other installed software (shared component)."
                 : "Referenced by other installed software (shared component).",
         };
-
-        return rescored;
     }
 
     /// <summary>
