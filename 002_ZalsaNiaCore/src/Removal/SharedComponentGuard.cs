@@ -200,13 +200,13 @@ public sealed class SharedComponentGuard
     private static bool ContainsSharedPath(string directory, HashSet<string> sharedPaths)
     {
         // Trailing separators are trimmed so "C:\App\" and "C:\App" match the same entries.
-        var directoryParts = directory.TrimEnd('\\', '/');
+        var trimmed = directory.TrimEnd('\\', '/');
 
         // This scan is linear in the number of shared paths for each directory action, unlike the
         // set lookup used for files.
         foreach (var shared in sharedPaths)
         {
-            if (string.Equals(shared, directoryParts, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(shared, trimmed, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
@@ -214,9 +214,9 @@ public sealed class SharedComponentGuard
             // A shared component nested anywhere under the directory being
             // removed is still needed by someone else — not just one at its
             // child path.
-            if (shared.Length > directoryParts.Length + 1
-                && shared.StartsWith(directoryParts, StringComparison.OrdinalIgnoreCase)
-                && (shared[directoryParts.Length] == '\\' || shared[directoryParts.Length] == '/'))
+            if (shared.Length > trimmed.Length + 1
+                && shared.StartsWith(trimmed, StringComparison.OrdinalIgnoreCase)
+                && (shared[trimmed.Length] == '\\' || shared[trimmed.Length] == '/'))
             {
                 return true;
             }
