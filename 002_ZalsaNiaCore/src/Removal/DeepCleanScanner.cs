@@ -26,9 +26,9 @@ public sealed class DeepCleanScanner
 
     private static readonly (RegistryHive, string)[] UninstallRoots =
     {
-        (RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"),
-        (RegistryHive.LocalMachine, @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall"),
-        (RegistryHive.CurrentUser, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"),
+        (RegistryHive.LocalMachine, UninstallPath),
+        (RegistryHive.LocalMachine, UninstallPathWow),
+        (RegistryHive.CurrentUser, UninstallPath),
     };
 
     private static readonly (RegistryHive, string)[] RunKeys =

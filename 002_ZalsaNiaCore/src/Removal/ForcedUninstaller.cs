@@ -20,9 +20,9 @@ public sealed class ForcedUninstaller
 
     private static readonly (RegistryHive, string)[] UninstallRoots =
     {
-        (RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"),
-        (RegistryHive.LocalMachine, @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall"),
-        (RegistryHive.CurrentUser, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"),
+        (RegistryHive.LocalMachine, UninstallPath),
+        (RegistryHive.LocalMachine, UninstallPathWow),
+        (RegistryHive.CurrentUser, UninstallPath),
     };
 
     private readonly IRegistryReader registry;
