@@ -30,10 +30,10 @@ public sealed record JunkCleanResult(int Count, long ReclaimedBytes, ImmutableAr
 
 /// <summary>
 /// Deletes junk that the user has approved, through the Recycle Bin — consistent with the
-/// Software and Startup cleaners, never a permanent delete (R-5, US4).
+/// Software and Startup cleaners, never a permanent delete.
 /// </summary>
 /// <remarks>
-/// Takes <em>only</em> the user-approved subset of items (I4). Unchecked rows never reach
+/// Takes <em>only</em> the user-approved subset of items. Unchecked rows never reach
 /// this code, so "nothing is removed without explicit opt-in" holds structurally.
 /// </remarks>
 public sealed class JunkCleaner
@@ -50,7 +50,7 @@ public sealed class JunkCleaner
 
 	/// <summary>
 	/// Recycles the children of the user‑approved junk items. Only the paths listed as
-	/// children of the approved items are sent to the Recycle Bin (I4).
+	/// children of the approved items are sent to the Recycle Bin.
 	/// </summary>
 	public async Task<JunkCleanResult> CleanAsync(IReadOnlyList<JunkItem> approved, CancellationToken ct = default)
 	{

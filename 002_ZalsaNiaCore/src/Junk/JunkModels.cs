@@ -16,7 +16,7 @@ public sealed record JunkChild(string Name, string Path, bool IsDirectory, long 
 
 /// <summary>
 /// A cleanable junk item — one sweepable location (a temp folder, a browser cache) — listed
-/// with its <em>actual</em> contents as <c>Children</c>. I3: sized/enumerated at scan time.
+/// with its <em>actual</em> contents as <c>Children</c>, sized/enumerated at scan time.
 /// </summary>
 /// <param name="Name">Location display name (e.g. "Google Chrome" — the browser/source).</param>
 /// <param name="Category">Junk category (e.g. "Browser Cache", "Temp"). Grouping key.</param>

@@ -5,7 +5,7 @@ using ZalsaNia.Core.Abstractions;
 namespace ZalsaNia.Core.Junk;
 
 /// <summary>
-/// Finds user‑scope junk locations by <b>module mechanism</b> (I2/I3): it enumerates the
+/// Finds user‑scope junk locations by <b>module mechanism</b>: it enumerates the
 /// configured locations' direct children — the actual files and subfolders inside each
 /// location — sized so the UI can list and total them. It is not a generic recursive sweeper;
 /// the unit of identity is each location's known child layout. A location's configured
