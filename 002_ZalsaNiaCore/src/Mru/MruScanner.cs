@@ -36,8 +36,8 @@ public sealed class MruScanner
             // removal actions.
             foreach (var entry in registry.Enumerate(location.Hive, location.KeyPath))
             {
-                // Only count values that actually hold an MRU entry to clear — per the
-                // honest-limits rule, never claim a count higher than the entries shown.
+                // Only count values that actually hold an MRU entry to clear —
+                // never claim a count higher than the entries shown.
                 // Any value with a non-empty name counts.
                 if (string.IsNullOrEmpty(entry.ValueName))
                 {

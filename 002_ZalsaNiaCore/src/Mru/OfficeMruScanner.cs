@@ -6,7 +6,7 @@ namespace ZalsaNia.Core.Mru;
 /// <summary>
 /// Scans Microsoft Office's per-user "recent files" (MRU) lists under
 /// <c>HKCU\Software\Microsoft\Office\&lt;version&gt;\&lt;App&gt;\File MRU</c> and
-/// <c>\Place MRU</c> (R-7). Every <c>Item N</c> value directly under such a key is an exact
+/// <c>\Place MRU</c>. Every <c>Item N</c> value directly under such a key is an exact
 /// candidate — Office writes one per recently used file with a stable, self-describing name
 /// (<c>Item 1</c>, <c>Item 2</c>, …).
 /// </summary>
