@@ -47,7 +47,7 @@ internal static class RestartManagerInterop
         var key = Guid.NewGuid().ToString("N");
         // Callers that get true own the session and must end it with RmEndSession, even when a
         // later step fails.
-        return RmStartSession(out session, 0, key) == 0;
+        return RmStartSession(out session, 0, key) == ErrorSuccess;
     }
 
     internal static IReadOnlyList<RmHolder> GetHolders(uint session)

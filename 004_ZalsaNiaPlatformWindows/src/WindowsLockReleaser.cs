@@ -131,7 +131,7 @@ public sealed class WindowsLockReleaser : ILockReleaser
         {
             // A nonzero return means registration failed, so the holder list counts as empty
             // rather than partial.
-            if (RestartManagerInterop.RmRegisterResources(session, (uint)files.Length, files, 0, null, 0, null) != 0)
+            if (RestartManagerInterop.RmRegisterResources(session, (uint)files.Length, files, 0, null, 0, null) != RestartManagerInterop.ErrorSuccess)
                 return [];
 
             return RestartManagerInterop.GetHolders(session);
@@ -163,7 +163,7 @@ public sealed class WindowsLockReleaser : ILockReleaser
 
             // Zero counts are passed with null arrays, not empty arrays, so a list with no
             // processes or no services still registers the other kind.
-            if (RestartManagerInterop.RmRegisterResources(session, 0, null, (uint)processes.Length, processes.Length > 0 ? processes : null, (uint)services.Length, services.Length > 0 ? services : null) != 0)
+            if (RestartManagerInterop.RmRegisterResources(session, 0, null, (uint)processes.Length, processes.Length > 0 ? processes : null, (uint)services.Length, services.Length > 0 ? services : null) != RestartManagerInterop.ErrorSuccess)
                 return;
 
             // The return code is ignored on purpose. The next FindHolders call, not this result,
