@@ -112,7 +112,7 @@ public sealed class WindowsScheduledTaskController : IScheduledTaskController
                         (string)task.Name,
                         StartupItemKind.ScheduledTask,
                         (bool)task.Enabled,
-                        SplitPath(path).Item1));
+                        SplitPath(path).Folder));
                 }
                 catch
                 {
