@@ -14,8 +14,8 @@ public sealed partial class JobProgressViewModel : ObservableObject
     /// Children start ticked, so the running total is the full step list as given.
     /// </summary>
     public JobProgressViewModel(
-        String title,
-        String sub,
+        string title,
+        string sub,
         Geometry icon,
         IEnumerable<JobStepViewModel> steps
     )

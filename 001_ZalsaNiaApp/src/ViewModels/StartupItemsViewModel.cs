@@ -38,7 +38,7 @@ public sealed partial class StartupItemsViewModel : ObservableObject
 
     public ObservableCollection<StartupItemRowViewModel> Items { get; } = new();
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsEmpty))]
     private bool _isBusy;
 

@@ -32,7 +32,7 @@ public sealed partial class StartupViewModel : ObservableObject
     /// Services, false for Apps. Switching it changes only which child
     /// is shown, not a data reload.
     /// </summary>
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowApps))]
     private bool _showServices;
 
