@@ -547,7 +547,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         using IDisposable runScope = outsideUninstallMonitor.Pause();
         Guid runId = Guid.NewGuid();
-        using IDisposable runCorrelation = Serilog.Context.LogContext.PushProperty("RunId", runId);
+        using IDisposable runCorrelation = Serilog.Context.LogContext.PushProperty(ZalsaNia.App.Telemetry.RunLogBuffer.RunIdProperty, runId);
         Stopwatch stopwatch = Stopwatch.StartNew();
         UninstallFlowResult result = await uninstallProgress.RunAsync(
             model.DisplayName,
@@ -724,7 +724,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         using IDisposable runScope = outsideUninstallMonitor.Pause();
         Guid runId = Guid.NewGuid();
-        using IDisposable runCorrelation = Serilog.Context.LogContext.PushProperty("RunId", runId);
+        using IDisposable runCorrelation = Serilog.Context.LogContext.PushProperty(ZalsaNia.App.Telemetry.RunLogBuffer.RunIdProperty, runId);
         Stopwatch stopwatch = Stopwatch.StartNew();
         // The plan is built on the thread pool under an indeterminate progress, since its length
         // is unknown.
